@@ -8,7 +8,7 @@ namespace RdpClient.Core.Security;
 /// It never writes the result back, so an edit made while a connection is
 /// running cannot leak one connection's login into another.
 /// </summary>
-public sealed record ConnectionLogin(string UserName, string Domain, string Password, string? SharedName, bool SharedMissing = false)
+public sealed record ConnectionLogin(string UserName, string Domain, string? Password, string? SharedName, bool SharedMissing = false)
 {
     /// <summary>
     /// Replaces the generated record ToString, which would print Password, and reports only whether

@@ -8,7 +8,7 @@ public sealed class KnownHostsStore
     /// <summary>
     /// Read from disk on first use and then kept in memory; every access goes through _gate.
     /// </summary>
-    private Dictionary<string, string> _entries;
+    private Dictionary<string, string>? _entries;
     private readonly object _gate = new();
 
     public KnownHostsStore(string? path = null)
@@ -34,7 +34,7 @@ public sealed class KnownHostsStore
 
             // Ordinal, so any difference at all counts as Changed.
             return string.Equals(known, fingerprint, StringComparison.Ordinal)
-                ? HostKeyStatus.Matched
+                ? HostKeyStatus.Trusted
                 : HostKeyStatus.Changed;
         }
     }

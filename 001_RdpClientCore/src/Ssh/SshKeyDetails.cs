@@ -5,6 +5,6 @@ namespace RdpClient.Core.Ssh;
 /// </summary>
 public sealed record SshKeyDetails(
     string Description,
-    string Fingerprint,
-    string PublicKeyLine,
+    string? Fingerprint,
+    string? PublicKeyLine,
     bool PassphraseProtected);

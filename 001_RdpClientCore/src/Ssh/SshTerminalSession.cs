@@ -8,12 +8,12 @@ using RdpClient.Core.Security;
 namespace RdpClient.Core.Ssh;
 
 /// <summary>A host key the app should show the user to accept. <paramref name="Status"/> is the
-/// known-hosts result for the key, e.g. <see cref="HostKeyStatus.New"/> or
+/// known-hosts result for the key, e.g. <see cref="HostKeyStatus.Unknown"/> or
 /// <see cref="HostKeyStatus.Changed"/>.</summary>
 public sealed record HostKeyPrompt(string Host, int Port, string KeyType, string FingerprintSha256, HostKeyStatus Status);
 
 /// <summary>What a connection authenticates with.</summary>
-public sealed record SshCredentials(string UserName, string? Password, string? PrivateKey, string? KeyPassphrase);
+public sealed record SshCredentials(string UserName, string? Password, string? PrivateKey = null, string? KeyPassphrase = null);
 
 /// <summary>
 /// An interactive SSH connection: opens a shell channel, streams its output to subscribers, and
@@ -157,7 +157,7 @@ public sealed class SshTerminalSession : IDisposable
         var port = _entry.EffectivePort;
 
         var browser = new SftpBrowser(info,
-            confirmHostKey: (keyType, fingerprint) => _knownHosts.Check(host, port, keyType, fingerprint) == HostKeyStatus.Trusted,
+            verifyHostKey: (keyType, fingerprint) => _knownHosts.Check(host, port, keyType, fingerprint) == HostKeyStatus.Trusted,
             keepAlive: _keepAlive);
 
         // Locked because the KeepAlive setter walks this list, possibly from another thread.
@@ -282,7 +282,7 @@ public sealed class SshTerminalSession : IDisposable
         if (status == HostKeyStatus.Trusted) { e.CanTrust = true; return; }
 
         var accepted = _confirmHostKey(new HostKeyPrompt(host, port, keyType, fingerprint, status));
-        // Recorded only after the user accepts, so a declined New or Changed key stays out of the
+        // Recorded only after the user accepts, so a declined Unknown or Changed key stays out of the
         // store.
         if (accepted) _knownHosts.Trust(host, port, keyType, fingerprint);
         e.CanTrust = accepted;

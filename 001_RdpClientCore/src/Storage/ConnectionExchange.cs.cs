@@ -28,7 +28,7 @@ public sealed class ConnectionExport
 
     /// <summary>Build an export of a folder and everything under it; paths are kept relative to the folder's parent.</summary>
     public static ConnectionExport FromFolder(ConnectionStore store, string folder, string appVersion,
-                                              Func<Guid, string>? credentialName = null)
+                                              Func<Guid, string?>? credentialName = null)
     {
         var root = ConnectionEntry.NormalizeGroup(folder);
         // When the folder is at top level its parent is empty, and Relative returns paths
@@ -51,7 +51,7 @@ public sealed class ConnectionExport
 
     /// <summary>Exports for handing off a few connections: flat (no folder path), no folders, no ordering.</summary>
     public static ConnectionExport FromConnections(IEnumerable<ConnectionEntry> entries, string appVersion,
-                                                   Func<Guid, string>? credentialName = null)
+                                                   Func<Guid, string?>? credentialName = null)
     {
         var export = New(appVersion);
         foreach (var e in entries)
@@ -198,7 +198,7 @@ public sealed class ExportedConnection
     public string? CredentialName { get; set; }
     public bool? KeyRequired { get; set; }
 
-    internal static ExportedConnection From(ConnectionEntry e, string group, Func<Guid, string>? credentialName = null)
+    internal static ExportedConnection From(ConnectionEntry e, string group, Func<Guid, string?>? credentialName = null)
     {
         var c = new ExportedConnection
         {

@@ -535,7 +535,7 @@ public sealed class ConnectionStore
     /// Add <c>export</c>'s connections and folders under <c>target</c> (a folder that has to exist already) in one go. Folders that already exist at the same path are filled up, not created again. Saves once at the end.
     /// </summary>
     /// <param name="mapCredential">How to resolve a connection's credential reference here; called with its credential ID and the credential name from the export. Null keeps references as they are.</param>
-    public ImportResult Import(ConnectionExport export, string target, ImportDuplicateMode mode,
+    public ImportResult Import(ConnectionExport export, string target, ImportDuplicateMode mode = ImportDuplicateMode.Skip,
         Func<Guid?, string?, Guid?>? mapCredential = null)
     {
         var t = ConnectionEntry.NormalizeGroup(target);
