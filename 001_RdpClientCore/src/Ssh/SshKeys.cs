@@ -1,5 +1,6 @@
 using System.Text;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace RdpClient.Core.Ssh;
 
@@ -18,4 +19,28 @@ public static class SshKeys
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(keyText));
         return new PrivateKeyFile(stream, string.IsNullOrEmpty(passphrase) ? null : passphrase);
     }
+
+    /// <summary>
+    /// Whether key text can be stored for logging in, without asking for its passphrase: a
+    /// protected key is valid and needs one; anything else gives a sentence for the user.
+    /// </summary>
+    public static SshKeyCheck Check(string keyText)
+    {
+        var text = keyText.Trim();
+        if (text.StartsWith("ssh-") || text.StartsWith("ecdsa-") || text.StartsWith("sk-") || text.Contains("PUBLIC KEY"))
+            return new SshKeyCheck(false, false, "", "That's the public key; choose the private key file (the one without .pub).");
+        if (!text.Contains("PRIVATE KEY") && !text.StartsWith("PuTTY-User-Key-File-"))
+            return new SshKeyCheck(false, false, "", "That's not a private key file.");
+        try
+        {
+            using var file = Load(text, null);
+            return new SshKeyCheck(true, false, SshKeyMaterial.DescriptionOf(file.Key), null);
+        }
+        catch (SshPassPhraseNullOrEmptyException) { return new SshKeyCheck(true, true, "Protected", null); }
+        // SSH.NET's message names an unsupported type, e.g. "OpenSSH key type 'ssh-dss' is not supported."
+        catch (Exception ex) { return new SshKeyCheck(false, false, "", "This key can't be read: " + ex.Message); }
+    }
 }
+
+/// <summary>The result of <see cref="SshKeys.Check"/>; Error is set only when the key is not valid.</summary>
+public sealed record SshKeyCheck(bool IsValid, bool NeedsPassphrase, string Description, string? Error);
