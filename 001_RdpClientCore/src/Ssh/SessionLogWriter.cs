@@ -179,43 +179,57 @@ public sealed class AnsiStripper
         var sb = new StringBuilder(chunk.Length);
         foreach (char c in chunk)
         {
-            switch (_state)
-            {
-                case State.Text:
-                    if (c == '\x1b') _state = State.Escape;
-                    else if (c == '\x9b') _state = State.Csi; // 8-bit CSI introducer
-                    else if (c is '\t' or '\n' or '\r' || !char.IsControl(c)) sb.Append(c);
-                    break;
-
-                case State.Escape:
-                    // Bytes 0x20–0x2F are intermediates. Any other byte ends the sequence and is
-                    // dropped, so ESC ( B drops all three characters.
-                    _state = c switch
-                    {
-                        '[' => State.Csi,                    // CSI    ESC [
-                        ']' or 'P' or 'X' or '^' or '_' => State.String, // OSC/DCS/SOS/PM/APC, ESC-introduced
-                        < ' ' or > '/' => State.Text,        // final byte of a short escape sequence (or a control char)
-                        _ => State.Escape                    // intermediate byte of an escape sequence; keep waiting
-                    };
-                    break;
-
-                case State.Csi:
-                    // Parameter bytes, intermediates, and even newlines or text are dropped until
-                    // a byte in @..~ arrives. Example: ESC [ 3 1 m.
-                    if (c >= '@' && c <= '~') _state = State.Text; // CSI ends at the final byte
-                    break;
-
-                case State.String:             // OSC/DCS payload goes until ST or BEL
-                    if (c == '\x07') _state = State.Text;
-                    else if (c == '\x1b') _state = State.StringEscape;
-                    break;
-
-                case State.StringEscape:
-                    // Any other byte after ESC resumes the payload and is dropped with it.
-                    _state = c == '\\' ? State.Text : State.String; // ESC \ terminates
-                    break;
-            }
+            if (Step(c) && (c is '\t' or '\n' or '\r' || !char.IsControl(c))) sb.Append(c);
         }
         return sb.ToString();
+    }
+
+    /// <summary>True when no sequence is open, so the last sequence ended with the last step.</summary>
+    internal bool InText => _state == State.Text;
+
+    /// <summary>
+    /// Advances the parser by one character; true when it is text rather than part of a sequence.
+    /// <see cref="TerminalHighlighter"/> shares the parser so it colours text only and passes
+    /// sequences through whole.
+    /// </summary>
+    internal bool Step(char c)
+    {
+        switch (_state)
+        {
+            case State.Text:
+                if (c == '\x1b') _state = State.Escape;
+                else if (c == '\x9b') _state = State.Csi; // 8-bit CSI introducer
+                else return true;
+                break;
+
+            case State.Escape:
+                // Bytes 0x20–0x2F are intermediates. Any other byte ends the sequence and is
+                // dropped, so ESC ( B drops all three characters.
+                _state = c switch
+                {
+                    '[' => State.Csi,                    // CSI    ESC [
+                    ']' or 'P' or 'X' or '^' or '_' => State.String, // OSC/DCS/SOS/PM/APC, ESC-introduced
+                    < ' ' or > '/' => State.Text,        // final byte of a short escape sequence (or a control char)
+                    _ => State.Escape                    // intermediate byte of an escape sequence; keep waiting
+                };
+                break;
+
+            case State.Csi:
+                // Parameter bytes, intermediates, and even newlines or text are dropped until
+                // a byte in @..~ arrives. Example: ESC [ 3 1 m.
+                if (c >= '@' && c <= '~') _state = State.Text; // CSI ends at the final byte
+                break;
+
+            case State.String:             // OSC/DCS payload goes until ST or BEL
+                if (c == '\x07') _state = State.Text;
+                else if (c == '\x1b') _state = State.StringEscape;
+                break;
+
+            case State.StringEscape:
+                // Any other byte after ESC resumes the payload and is dropped with it.
+                _state = c == '\\' ? State.Text : State.String; // ESC \ terminates
+                break;
+        }
+        return false;
     }
 }
