@@ -286,7 +286,7 @@ public partial class RdpSessionView : UserControl, ISessionView
     }
 
     /// <summary>Test hook: drives this tab the same way the RDP control's events do.</summary>
-    internal void SimulateDisconnectForTest(int reason, int extended) => OnRdpDisconnected(_rdp!, new RdpDisconnectedEventArgs(reason, "Simulated by the self-test.", false, extended));
+    internal void SimulateDisconnectForTest(int reason, int extendedCode) => OnRdpDisconnected(_rdp!, new RdpDisconnectedEventArgs(reason, "Simulated by the self-test.", false, extendedCode));
 
     internal void ClickMainButtonForTest() => OnConnectClick(this, new RoutedEventArgs());
     internal string MainButtonTextForTest => ConnectButtonText.Text;
@@ -332,9 +332,9 @@ public partial class RdpSessionView : UserControl, ISessionView
             if (login.Password is null)
             {
                 var savedConnection = AppServices.Connections.Find(Entry.Id) is not null;
-                // Saving a shared login is offered only for a saved connection that does not
-                // already use one.
-                var prompt = Dialogs.PromptCredentials("Connect to " + Entry.DisplayName, Entry.Host, user, offerSharedLogin: savedConnection && login.SharedName is null, passwordLabel: "Password");
+                // Saving the password is offered only for a saved connection that does not use a
+                // shared login (the shared login would be used instead of it).
+                var prompt = Dialogs.PromptCredentials("Connect to " + Entry.DisplayName, Entry.Host, user, canSave: savedConnection && login.SharedName is null, passwordLabel: "Password");
                 if (prompt is null)
                 {
                     SetState(SessionState.Idle, "Connection cancelled.");
