@@ -134,7 +134,7 @@ public static partial class Log
     /// "token: abc123" becomes "token: [redacted]" and "passphrase=set" stays, but
     /// "password=settings" is masked because the lookahead needs a word boundary.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?<name>\b(?:password|passwd|pwd|passphrase|secret|token)s?)(?<sep>\s*[=:]\s*)(?!(?:set|none|yes|no|true|false)\b)(?<value>""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase)]
+    [System.Text.RegularExpressions.GeneratedRegex(@"(?<name>\b(?:password|passwd|pwd|passphrase|secret|token)s?""?)(?<sep>\s*[=:]\s*)(?!(?:set|none|yes|no|true|false)\b)(?<value>""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase)]
     private static partial Regex SecretValue();
 
     private static void Prune()
