@@ -11,7 +11,7 @@ public static class FileSize
         if (bytes < 1024) return bytes == 1 ? "1 byte" : $"{Math.Max(bytes, 0)} bytes";
         double value = bytes;
         int unit = -1;
-        do { value /= 1024; unit++; } while (value >= 1024 && unit < Units.Length - 1);
+        do { value /= 1024; unit++; } while (Math.Round(value, 1) >= 1024 && unit < Units.Length - 1);
         return value.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + " " + Units[unit];
     }
 }
