@@ -275,7 +275,7 @@ public static class ConnectionTransferUi
     /// Which credential in this PC's vault an imported connection should use: the one with the same id if
     /// there is one, else one with the same (unique) name, else nothing.
     /// </summary>
-    private static Guid? MapCredential(Guid? id, string name)
+    private static Guid? MapCredential(Guid? id, string? name)
     {
         var vault = AppServices.Vault;
         // A locked vault can't be searched, so the exported id is kept as it is.

@@ -24,7 +24,7 @@ public static class CredentialsUi
     public static void ShowManager()
     {
         // If the vault stays locked, the manager is not opened at all.
-        if (!VaultUi.EnsureUnlocked(create: true))
+        if (!VaultUi.EnsureUnlocked(offerCreate: true))
         {
             return;
         }
@@ -76,7 +76,7 @@ public static class CredentialsUi
         };
         list.SelectionChanged += (_, _) => Sync();
 
-        Dialogs.AddButton(footer, "Close", isDefault: true, isCancel: true, run: () => window.DialogResult = true);
+        Dialogs.AddButton(footer, "Close", isDefault: true, isCancel: true, onClick: () => window.DialogResult = true);
         Build(select: null);
         // Build only raises SelectionChanged when the selection changes. With an empty library it
         // stays null, so this call sets the initial button states.
@@ -175,7 +175,7 @@ public static class CredentialsUi
     /// </summary>
     public static Guid? Edit(VaultCredential? existing, bool duplicate, string? suggestedUser = null, string? suggestedDomain = null)
     {
-        if (!VaultUi.EnsureUnlocked(create: true))
+        if (!VaultUi.EnsureUnlocked(offerCreate: true))
         {
             return null;
         }
@@ -196,7 +196,7 @@ public static class CredentialsUi
         body.Children.Add(error);
 
         Guid? result = null;
-        Dialogs.AddButton(footer, editing ? "Save" : "Add", isDefault: true, isCancel: false, run: () =>
+        Dialogs.AddButton(footer, editing ? "Save" : "Add", isDefault: true, isCancel: false, onClick: () =>
         {
             // Name and user name are required. The dialog stays open until both are filled.
             if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(user.Text))
@@ -236,7 +236,7 @@ public static class CredentialsUi
                 error.Visibility = Visibility.Visible;
             }
         }, true);
-        Dialogs.AddButton(footer, "Cancel", isDefault: false, isCancel: true, run: () => window.DialogResult = false);
+        Dialogs.AddButton(footer, "Cancel", isDefault: false, isCancel: true, onClick: () => window.DialogResult = false);
         window.Loaded += (_, _) => Keyboard.Focus(name);
         window.ShowDialog();
         return result;

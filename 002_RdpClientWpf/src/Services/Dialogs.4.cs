@@ -36,7 +36,7 @@ public static partial class Dialogs
         // cancel.
         ConflictChoice choice = ConflictChoice.Cancel;
         // Replace is the default, so Enter overwrites.
-        AddButton(buttons, "Replace", isDefault: true, isCancel: false, onClick: () => { choice = ConflictChoice.Overwrite; window.DialogResult = true; }, accent: true);
+        AddButton(buttons, "Replace", isDefault: true, isCancel: false, onClick: () => { choice = ConflictChoice.Replace; window.DialogResult = true; }, accent: true);
         AddButton(buttons, "Skip", isDefault: false, isCancel: false, onClick: () => { choice = ConflictChoice.Skip; window.DialogResult = true; });
         AddButton(buttons, "Stop", isDefault: false, isCancel: true, onClick: () => window.DialogResult = false);
 

@@ -151,7 +151,11 @@ public static partial class Dialogs
     internal static FrameworkElement Labeled(string label, Control control) =>
         new StackPanel { Margin = new Thickness(0, 0, 0, 12), Children = { new TextBlock { Text = label, Margin = new Thickness(0, 0, 0, 4) }, control } };
 
-    internal static void AddButton(StackPanel buttons, string text, bool isDefault, bool isCancel, Action onClick, bool accent = false)
+    /// <remarks>
+    /// <paramref name="initialFocus"/> focuses the button once shown, unless the window's own Loaded
+    /// handler (which runs first) has already focused a control.
+    /// </remarks>
+    internal static void AddButton(StackPanel buttons, string text, bool isDefault, bool isCancel, Action onClick, bool accent = false, bool initialFocus = false)
     {
         // A shared MinWidth keeps short labels the same width. The left margin spaces the buttons
         // apart.
@@ -160,6 +164,8 @@ public static partial class Dialogs
         if (accent && Application.Current.TryFindResource("AccentButtonStyle") is Style style)
             button.Style = style;
         button.Click += (_, _) => onClick();
+        if (initialFocus)
+            button.Loaded += (_, _) => { if (Keyboard.FocusedElement is null or Window) Keyboard.Focus(button); };
         buttons.Children.Add(button);
     }
 }

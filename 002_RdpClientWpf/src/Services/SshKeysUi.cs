@@ -39,7 +39,7 @@ public static class SshKeysUi
     // couldn't be added.
     public static VaultSshKey? GenerateKey(string? suggestedComment)
     {
-        if (!VaultUi.EnsureUnlocked(offer: true)) return null;
+        if (!VaultUi.EnsureUnlocked(offerCreate: true)) return null;
 
         var (window, body, buttons) = Dialogs.Create("Generate SSH key");
         body.Children.Add(Dialogs.Text("A new key pair is created on this PC. The private key is stored only in the " +
@@ -64,14 +64,14 @@ public static class SshKeysUi
         var (first, second, error) = PassphraseFields(body, "Passphrase (optional; connections using the key then need it in their password field)");
 
         VaultSshKey? created = null;
-        Dialogs.AddButton(buttons, "Generate", primary: true, cancel: false, () =>
+        Dialogs.AddButton(buttons, "Generate", isDefault: true, isCancel: false, () =>
         {
             if (!PassphraseAccepted(first, second, error, "Generate without a passphrase?", "Generate without passphrase")) return;
             // An empty box means an unencrypted key, so it becomes null here.
             var passphrase = first.Password.Length > 0 ? first.Password : null;
             // Index order must match the ComboBox items and DefaultName: 1 is RSA 4096, 2 is RSA
             // 3072, anything else is Ed25519.
-            var type = types.SelectedIndex switch { 1 => SshKeyType.RSA4096, 2 => SshKeyType.RSA3072, _ => SshKeyType.Ed25519 };
+            var type = types.SelectedIndex switch { 1 => SshKeyType.Rsa4096, 2 => SshKeyType.Rsa3072, _ => SshKeyType.Ed25519 };
             Mouse.OverrideCursor = Cursors.Wait;
             // The disabled window blocks a second Generate click while RunWithMessagePump keeps
             // dispatching input.
@@ -103,7 +103,7 @@ public static class SshKeysUi
                 window.IsEnabled = true;
             }
         }, initialFocus: true);
-        Dialogs.AddButton(buttons, "Cancel", primary: false, cancel: true, () => window.DialogResult = false);
+        Dialogs.AddButton(buttons, "Cancel", isDefault: false, isCancel: true, () => window.DialogResult = false);
 
         // Focus starts on the type selector.
         window.Loaded += (_, _) => Keyboard.Focus(types);
@@ -131,7 +131,7 @@ public static class SshKeysUi
             // the next call.
             try
             {
-                var migrated = connection.Clone(keepId: false);
+                var migrated = connection.Clone();
                 migrated.SshKeyId = vault.AddSshKey(connection.DisplayName + " key", material, null);
                 AppServices.Connections.Upsert(migrated);
                 Log.Info($"SSH key of {connection.DisplayName} moved to Vault → SSH keys.");
@@ -154,7 +154,7 @@ public static class SshKeysUi
     // (Pick: the chosen key, or null cancelled).
     private static VaultSshKey? ShowWindow(bool pick, Guid? current)
     {
-        if (!VaultUi.EnsureUnlocked(offer: true)) return null;
+        if (!VaultUi.EnsureUnlocked(offerCreate: true)) return null;
 
         var (window, body, buttons) = Dialogs.Create(pick ? "Choose SSH key" : "SSH keys");
         // The key list is wider than the usual form windows (name / type / fingerprint / created / used by).
@@ -220,7 +220,7 @@ public static class SshKeysUi
 
         if (pick)
         {
-            Dialogs.AddButton(buttons, "Use this key", primary: true, cancel: false, () =>
+            Dialogs.AddButton(buttons, "Use this key", isDefault: true, isCancel: false, () =>
             {
                 // With no row selected the click does nothing and the dialog stays open.
                 if (list.SelectedItem is KeyRow row) { picked = row.Key; window.DialogResult = true; }
@@ -229,12 +229,12 @@ public static class SshKeysUi
             {
                 if (list.SelectedItem is KeyRow row) { picked = row.Key; window.DialogResult = true; }
             };
-            Dialogs.AddButton(buttons, "Cancel", primary: false, cancel: true, () => window.DialogResult = false);
+            Dialogs.AddButton(buttons, "Cancel", isDefault: false, isCancel: true, () => window.DialogResult = false);
         }
         else
         {
             // Close returns null: picked is only set in pick mode.
-            Dialogs.AddButton(buttons, "Close", primary: true, cancel: true, () => window.DialogResult = true);
+            Dialogs.AddButton(buttons, "Close", isDefault: true, isCancel: true, () => window.DialogResult = true);
         }
 
         Refresh(current);
@@ -325,10 +325,10 @@ public static class SshKeysUi
         // An OpenSSH public line is "type base64 comment". The fingerprint is taken from the
         // decoded second field, the key blob.
         body.Children.Add(Dialogs.Text(SshKeyMaterial.FingerprintOf(Convert.FromBase64String(line.Split(' ')[1])), 0.75));
-        Dialogs.AddButton(buttons, "Copy", primary: false, cancel: false, () => CopyText(line));
-        Dialogs.AddButton(buttons, "Save .pub…", primary: false, cancel: false, () => SavePublic(key.Name, line));
-        Dialogs.AddButton(buttons, "Install on server…", primary: false, cancel: false, () => InstallOnServer(key, line));
-        Dialogs.AddButton(buttons, "Done", primary: true, cancel: true, () => window.DialogResult = true, initialFocus: true);
+        Dialogs.AddButton(buttons, "Copy", isDefault: false, isCancel: false, () => CopyText(line));
+        Dialogs.AddButton(buttons, "Save .pub…", isDefault: false, isCancel: false, () => SavePublic(key.Name, line));
+        Dialogs.AddButton(buttons, "Install on server…", isDefault: false, isCancel: false, () => InstallOnServer(key, line));
+        Dialogs.AddButton(buttons, "Done", isDefault: true, isCancel: true, () => window.DialogResult = true, initialFocus: true);
         window.ShowDialog();
     }
 
@@ -425,7 +425,7 @@ public static class SshKeysUi
         var format = new ComboBox { ItemsSource = new[] { "OpenSSH (ssh, Git, most tools)", "PuTTY (.ppk version 3)" }, SelectedIndex = 0 };
         body.Children.Add(Dialogs.Labeled("Format", format));
         var (first, second, error) = PassphraseFields(body, "Passphrase for the file");
-        Dialogs.AddButton(buttons, "Export…", primary: true, cancel: false, () =>
+        Dialogs.AddButton(buttons, "Export…", isDefault: true, isCancel: false, () =>
         {
             if (!PassphraseAccepted(first, second, error, "Export without a passphrase?", "Export without passphrase")) return;
             var putty = format.SelectedIndex == 1;
@@ -443,7 +443,7 @@ public static class SshKeysUi
                 Mouse.OverrideCursor = Cursors.Wait;
                 // The file is protected with the typed passphrase. An empty one only gets here
                 // after PassphraseAccepted's confirmation.
-                var text = material.Export(putty ? SshKeyExportFormat.Ppk : SshKeyExportFormat.OpenSsh, first.Password);
+                var text = material.Export(putty ? SshKeyExportFormat.PuttyV3 : SshKeyExportFormat.OpenSsh, first.Password);
                 File.WriteAllText(path, text);
                 Log.Info($"SSH private key exported: {key.Name} as {(putty ? "PuTTY" : "OpenSSH")}" +
                     $"{(first.Password.Length > 0 ? ", with passphrase" : ", without passphrase")} to {Path.GetFileName(path)}.");
@@ -456,7 +456,7 @@ public static class SshKeysUi
             }
             finally { Mouse.OverrideCursor = null; }
         }, initialFocus: true);
-        Dialogs.AddButton(buttons, "Cancel", primary: false, cancel: true, () => window.DialogResult = false);
+        Dialogs.AddButton(buttons, "Cancel", isDefault: false, isCancel: true, () => window.DialogResult = false);
         window.Loaded += (_, _) => Keyboard.Focus(first);
         window.ShowDialog();
     }
@@ -492,10 +492,10 @@ public static class SshKeysUi
         {
             case PassphraseDecision.Mismatch:
                 error.Text = "The passphrases don't match."; error.Visibility = Visibility.Visible; return false;
-            case PassphraseDecision.ConfirmEmpty:
+            case PassphraseDecision.ConfirmNone:
                 error.Visibility = Visibility.Collapsed;
                 return Dialogs.Confirm(title, "This key will have no passphrase. Anyone who gets a copy of the file can " +
-                    "log in to your servers with it.\n\nContinue without a passphrase?", confirm, "Go back", destructive: true);
+                    "log in to your servers with it.\n\nContinue without a passphrase?", confirm, "Go back", dangerous: true);
             default:
                 error.Visibility = Visibility.Collapsed;
                 return true;
@@ -525,11 +525,11 @@ public static class SshKeysUi
         var question = users.Count == 0
             ? $"Delete \"{key.Name}\" from the vault? This can't be undone; export it first if you may need it again."
             : $"{warning}Delete the key from the vault? This can't be undone; export it first if you may need it again.";
-        if (!Dialogs.Confirm("Delete SSH key", question, "Delete", "Cancel", destructive: true)) return false;
+        if (!Dialogs.Confirm("Delete SSH key", question, "Delete", "Cancel", dangerous: true)) return false;
         // Connections that used the key switch to password login.
         foreach (var connection in users)
         {
-            var updated = connection.Clone(keepId: false);
+            var updated = connection.Clone();
             updated.SshKeyId = null; updated.UsePrivateKey = false;
             AppServices.Connections.Upsert(updated);
             // Also removes any private key stored under the connection's own id.
@@ -566,7 +566,7 @@ public static class SshKeysUi
             ? $"{c.DisplayName} ({c.Host})" : $"{c.DisplayName} ({c.Username}@{c.Host})").ToList();
         var index = Dialogs.PromptChoice("Install on server",
             $"Adds \"{key.Name}\" to ~/.ssh/authorized_keys on the server (like ssh-copy-id). RubyRemote logs in with " +
-            "the connection's saved password or key.", "Connection", labels, initialIndex: 0, "Install");
+            "the connection's saved password or key.", "Connection", labels, selected: 0, "Install");
         // A negative index means the choice was cancelled.
         if (index < 0) return;
 
@@ -580,7 +580,7 @@ public static class SshKeysUi
         if ((string.IsNullOrEmpty(password) && connectionKey == null) || string.IsNullOrWhiteSpace(userName))
         {
             var asked = Dialogs.PromptCredentials("Log in to install the key", $"{connection.Host}:{connection.EffectivePort}",
-                userName, userNameLocked: false, "Password");
+                userName, canSave: false, "Password");
             if (asked == null) return;
             // The typed password replaces the saved one. connectionKey is kept.
             userName = asked.UserName; password = asked.Password;

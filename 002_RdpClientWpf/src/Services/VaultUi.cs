@@ -172,8 +172,8 @@ public static class VaultUi
                     return ok;
                 },
                 () => Attempts.FailureMessage(),
-                cancelText: "Not now",
-                hardLimitReached: () => Attempts.LimitReached))
+                cancel: "Not now",
+                giveUp: () => Attempts.LimitReached))
             {
                 Log.Info("Vault unlocked.");
                 AfterUnlock(shortPassword);
@@ -203,7 +203,7 @@ public static class VaultUi
             "Choose a master password. It encrypts every saved password and key, and is never stored. If you forget it, saved secrets can't be recovered.",
             "Create",
             PasswordPolicy.Evaluate,
-            cancelText: "Not now");
+            cancel: "Not now");
         // Null means the user cancelled the new-password dialog.
         if (password2 is null)
         {
@@ -398,10 +398,10 @@ public static class VaultUi
                 restored = result == VaultRestoreResult.Restored;
                 // A wrong password keeps the dialog open for another try, like
                 // unlocking does; any other result closes it.
-                return result != VaultRestoreResult.BadPassword;
+                return result != VaultRestoreResult.WrongPassword;
             },
             () => "That's not the backup's master password.",
-            cancelText: "Cancel");
+            cancel: "Cancel");
 
         // Covers cancelling and every result other than Restored; both return without a message.
         if (!restored)
@@ -457,7 +457,7 @@ public static class VaultUi
             "Enter a new master password. Everything in the vault is encrypted again with it.",
             "Change",
             PasswordPolicy.Evaluate,
-            cancelText: "Cancel");
+            cancel: "Cancel");
         if (password is not null)
         {
             // Failures here aren't caught and propagate to the caller.

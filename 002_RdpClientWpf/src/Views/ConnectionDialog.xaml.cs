@@ -248,7 +248,7 @@ public partial class ConnectionDialog : Window
             // change has finished, not inside its handler.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                VaultUi.EnsureUnlocked(interactive: true);
+                VaultUi.EnsureUnlocked(offerCreate: true);
                 // Refills even if unlocking failed, moving the selection off the unlock row back
                 // to the current login.
                 FillLogins(_credentialId);
@@ -502,7 +502,7 @@ public partial class ConnectionDialog : Window
 
     private static string HighlightName(TerminalHighlight highlight) => highlight switch
     {
-        TerminalHighlight.Network => "Network devices",
+        TerminalHighlight.NetworkDevices => "Network devices",
         TerminalHighlight.Off => "Off",
         _ => "Standard",
     };
