@@ -113,7 +113,7 @@ public partial class SftpPanel : UserControl, IDisposable
         // The task is not awaited; ConnectAsync catches its own failures.
         IsVisibleChanged += (_, _) =>
         {
-            if (IsVisible) ConnectAsync();
+            if (IsVisible) _ = ConnectAsync();
         };
         ShowPlaceholder(GlyphFolder, "Connect the SSH session to browse its files.");
         UpdateButtons();
@@ -224,7 +224,7 @@ public partial class SftpPanel : UserControl, IDisposable
             ShowPlaceholder(GlyphError, "The file connection was lost.", "Reconnect", () => _ = ConnectAsync());
     }
 
-    /// <summary>Shows <paramref name="path"/> (relative paths resolve against the home folder); selects <paramref name="select"/> afterwards.</summary>
+    /// <summary>Shows <paramref name="path"/> (relative paths resolve against the current folder, or the home folder before the first listing); selects <paramref name="select"/> afterwards.</summary>
     private async Task NavigateAsync(string path, string? select = null)
     {
         SftpBrowser? browser = _browser;
@@ -1300,7 +1300,7 @@ public partial class SftpPanel : UserControl, IDisposable
         public string Glyph => Entry.Kind switch
         {
             RemoteEntryKind.Directory => GlyphFolder,
-            RemoteEntryKind.Symlink => Entry.LinkTargetIsDirectory ? GlyphFolder : GlyphLink,
+            RemoteEntryKind.SymbolicLink => Entry.LinkTargetIsDirectory ? GlyphFolder : GlyphLink,
             RemoteEntryKind.Other => GlyphUnknown,
             _ => GlyphDocument,
         };
@@ -1317,7 +1317,7 @@ public partial class SftpPanel : UserControl, IDisposable
                 // Folders show no size.
                 if (!Entry.IsDirectoryLike) lines.Add(Entry.SizeText);
                 if (Entry.ModifiedText.Length > 0) lines.Add("Modified " + Entry.ModifiedText);
-                lines.Add(Entry.PermissionsText + " (" + Permissions.Octal(Entry.Mode) + ")");
+                lines.Add(Entry.PermissionsText + " (" + Convert.ToString(Entry.Permissions & 0xFFF, 8).PadLeft(3, '0') + ")");
                 return string.Join("\n", lines);
             }
         }

@@ -452,7 +452,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
                     {
                         session.Send(text);
                     }
-                    else if ((State == SessionState.Disconnected || State == SessionState.Failed)
+                    else if ((State == SessionState.Disconnected || State == SessionState.Failed || State == SessionState.Idle)
                              && text == "\r")
                     {
                         // A closed session keeps the terminal readable; pressing Enter reconnects.
@@ -616,6 +616,11 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
     private async Task<Exception?> StartSessionAsync(SshCredentials credentials, bool retryOnPassphrase,
         bool automatic = false)
     {
+        if (!automatic)
+        {
+            // Shows the attempt and arms ConnectCoreAsync's guard against a second connect.
+            SetState(SessionState.Connecting, $"Connecting to {Entry.Host}…");
+        }
         // Each attempt opens its own log. The writer is captured per attempt, so closes and
         // failures stop only the file they opened.
         SessionLogWriter? sessionLog = StartSessionLog();   // null when logging is off / the file can't be opened
@@ -631,42 +636,51 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             : ConfirmHostKey;
         // session is declared before this call so the closed callback can pass this exact instance
         // to OnSessionClosed.
-        session = new SshTerminalSession(
-            new SshSessionOptions(Entry, credentials, (_cols, _rows), TerminalType: "xterm-256color",
-                    KeepAlive: SshKeepAlive.Interval(Options.SshKeepAliveSeconds)),
-                output: text =>
-                {
-                    // Raw channel text, optionally mirrored to the session log file.
-                    sessionLog?.Write(text);
-                    // Runs on the backend's thread. The log gets text in arrival order; the
-                    // terminal gets it through the dispatcher.
-                    _ = Dispatcher.InvokeAsync(() => WriteOutput(text));
-                },
-                hostKeyDecision: hostKeyDecision,
-                closed: error =>
-                {
-                    // Both are queued at the same priority and run in this order, so the log stops
-                    // before the close is handled.
-                    _ = Dispatcher.InvokeAsync(stopSessionLog);
-                    _ = Dispatcher.InvokeAsync(() => OnSessionClosed(session!, error));
-                });
+        // The shared known-hosts store: a second instance would drop hosts trusted through the other.
+        session = new SshTerminalSession(Entry, credentials, AppServices.KnownHosts, hostKeyDecision)
+            { KeepAlive = SshKeepAlive.Interval(Options.SshKeepAliveSeconds) };
+        session.OutputReceived += text =>
+        {
+            // Raw channel text, optionally mirrored to the session log file.
+            sessionLog?.Write(text);
+            // Runs on the backend's thread. The log gets text in arrival order; the
+            // terminal gets it through the dispatcher.
+            _ = Dispatcher.InvokeAsync(() => WriteOutput(text));
+        };
+        session.Closed += error =>
+        {
+            // Both are queued at the same priority and run in this order, so the log stops
+            // before the close is handled.
+            _ = Dispatcher.InvokeAsync(stopSessionLog);
+            _ = Dispatcher.InvokeAsync(() => OnSessionClosed(session!, error));
+        };
         _session = session;
         _sessionLog = sessionLog;
         try
         {
-            await session.ConnectAsync();
+            await session.ConnectAsync(_cols, _rows);
             // Set only after a successful connect, so the automatic reconnect reuses credentials
             // that actually worked.
             _lastCredentials = credentials;
             SetState(SessionState.Connected, $"Connected to {Entry.Host}.");
+            FilesPanel.SessionConnected(session.CreateSftpBrowser);
             return null;
         }
-        catch (SshAuthenticationException)
+        catch (Exception ex) when (_session != session)
+        {
+            // Disconnect or a newer connect replaced this attempt while it hung (disposing does not
+            // abort ConnectAsync); its late failure must not touch the newer session or the state.
+            session.Dispose();
+            StopSessionLog(sessionLog, deleteIfEmpty: true);
+            return ex;
+        }
+        // A protected key with no passphrase stored gets the same passphrase prompt.
+        catch (Exception e) when (e is SshAuthenticationException or SshPassPhraseNullOrEmptyException)
         {
             session.Dispose();
             _session = null;
             StopSessionLog(sessionLog, deleteIfEmpty: true);
-            bool keyLogin = credentials.PrivateKeyPath is not null;
+            bool keyLogin = credentials.PrivateKey is not null;
             // The retry passes retryOnPassphrase: false, so at most one extra prompt follows a
             // rejection. Automatic attempts never prompt.
             if (retryOnPassphrase)
@@ -674,7 +688,8 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
                 // A rejected password or key passphrase gets one more prompt before the attempt ends.
                 CredentialPromptResult? prompt = Dialogs.PromptCredentials(
                     "Authentication failed", Entry.Host, credentials.UserName,
-                    AppServices.Connections.Find(Entry.Id) is not null,
+                    // As for the first prompt: a shared login would never read a secret saved here.
+                    AppServices.Connections.Find(Entry.Id) is { } stored && AppServices.Vault.LoginFor(stored).SharedName is null,
                     keyLogin ? "Key passphrase" : "Password");
                 if (prompt is not null)
                 {
@@ -685,7 +700,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
                     string secretName = keyLogin ? "passphrase" : "password";
                     Log.Info($"SSH {secretName} retry for {Entry.Host} after authentication failed.");
                     SshCredentials retried = keyLogin
-                        ? new SshCredentials(prompt.UserName, null, credentials.PrivateKeyPath, prompt.Password)
+                        ? new SshCredentials(prompt.UserName, null, credentials.PrivateKey, prompt.Password)
                         : new SshCredentials(prompt.UserName, prompt.Password, null, null);
                     return await StartSessionAsync(retried, retryOnPassphrase: false, automatic: automatic);
                 }
@@ -727,6 +742,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         }
         // Cancels any loop still running from an earlier drop, so only one runs at a time.
         StopAutoReconnect();
+        _hostKeyRejected = false;   // only a refusal in this loop stops it
         CancellationTokenSource cts = new();
         _autoReconnect = cts;
         Log.Info($"SSH connection to {Entry.Host}:{Entry.EffectivePort} dropped ({error}); "
@@ -863,7 +879,9 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
     {
         // The callback is queued through the dispatcher and can arrive after a reconnect or
         // Dispose has set _session to another value.
-        if (_session != session)
+        // A refused host key raises Closed before ConnectAsync throws; that attempt never connected
+        // and is left to StartSessionAsync's catch, not reconnected here.
+        if (_session != session || State != SessionState.Connected)
         {
             return; // a newer session already replaced this one
         }
