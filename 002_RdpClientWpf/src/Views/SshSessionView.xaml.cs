@@ -659,6 +659,12 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         try
         {
             await session.ConnectAsync(_cols, _rows);
+            // Disconnect or a newer connect replaced this attempt while it ran (disposing does not
+            // abort ConnectAsync): its late result must not touch the newer session or the state.
+            if (_session != session)
+            {
+                return null;
+            }
             // Set only after a successful connect, so the automatic reconnect reuses credentials
             // that actually worked.
             _lastCredentials = credentials;
@@ -668,8 +674,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         }
         catch (Exception ex) when (_session != session)
         {
-            // Disconnect or a newer connect replaced this attempt while it hung (disposing does not
-            // abort ConnectAsync); its late failure must not touch the newer session or the state.
+            // Replaced while it ran, as above.
             session.Dispose();
             StopSessionLog(sessionLog, deleteIfEmpty: true);
             return ex;
