@@ -139,7 +139,10 @@ public sealed class SftpBrowser : IDisposable
         var target = RemotePath.Combine(RemotePath.Parent(entry.FullPath), newName);
         if (await _client.ExistsAsync(target, cancellationToken).ConfigureAwait(false))
             throw new IOException($"\"{newName}\" already exists.");
-        await _client.RenameFileAsync(entry.FullPath, target, cancellationToken).ConfigureAwait(false);
+        if (entry.IsSymbolicLink)
+            (await ListedAsync(entry.FullPath, cancellationToken).ConfigureAwait(false)).MoveTo(target);
+        else
+            await _client.RenameFileAsync(entry.FullPath, target, cancellationToken).ConfigureAwait(false);
         Log.Info("SFTP rename " + entry.Name + " -> " + newName);
     }
 
@@ -157,6 +160,8 @@ public sealed class SftpBrowser : IDisposable
 
             if (entry.Kind == RemoteEntryKind.Directory)
                 await DeleteDirectoryTreeAsync(entry.FullPath, cancellationToken).ConfigureAwait(false);
+            else if (entry.IsSymbolicLink)
+                (await ListedAsync(entry.FullPath, cancellationToken).ConfigureAwait(false)).Delete();
             else
                 await _client.DeleteFileAsync(entry.FullPath, cancellationToken).ConfigureAwait(false);
 
@@ -184,8 +189,9 @@ public sealed class SftpBrowser : IDisposable
             if (child.IsDirectory && !child.IsSymbolicLink)
                 await DeleteDirectoryTreeAsync(childPath, cancellationToken).ConfigureAwait(false);
             else
-                // A link — even one to a folder — is removed as the link.
-                await _client.DeleteFileAsync(childPath, cancellationToken).ConfigureAwait(false);
+                // A link — even one to a folder — is removed as the link: the listed file is, where
+                // the path would be resolved to the link's target (see ListedAsync).
+                child.Delete();
         }
         // Runs only after every child is gone, since a directory must be empty to be removed.
         await _client.DeleteDirectoryAsync(path, cancellationToken).ConfigureAwait(false);
@@ -445,6 +451,18 @@ public sealed class SftpBrowser : IDisposable
                 skipped++;   // socket / fifo / device
         }
         return skipped;
+    }
+
+    /// <summary>
+    /// The entry at <paramref name="path"/> as its folder lists it. SSH.NET resolves a path through
+    /// links before it removes or renames it, so a link given by path would delete or move its
+    /// target; the listed file acts on the link itself.
+    /// </summary>
+    private async Task<Renci.SshNet.Sftp.ISftpFile> ListedAsync(string path, CancellationToken cancellationToken)
+    {
+        await foreach (var file in _client.ListDirectoryAsync(RemotePath.Parent(path), cancellationToken).ConfigureAwait(false))
+            if (file.Name == RemotePath.NameOf(path)) return file;
+        throw new SftpPathNotFoundException(path);
     }
 
     private static ConflictChoice Decide(Func<string, ConflictDecision> onConflict, string name, ref ConflictChoice? always)

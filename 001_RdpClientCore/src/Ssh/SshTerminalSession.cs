@@ -1,6 +1,7 @@
 using System.Text;
 using Renci.SshNet;
 using Renci.SshNet.Common;
+using RdpClient.Core.Diagnostics;
 using RdpClient.Core.Models;
 using RdpClient.Core.Sftp;
 using RdpClient.Core.Security;
@@ -98,6 +99,7 @@ public sealed class SshTerminalSession : IDisposable
     public async Task ConnectAsync(uint columns, uint rows, CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
+        Log.Info($"SSH connect to {_entry.Host}:{_entry.EffectivePort} as {_credentials.UserName}");
 
         var methods = BuildAuthMethods();
         if (methods.Count == 0)
