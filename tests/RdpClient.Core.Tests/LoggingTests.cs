@@ -4,10 +4,6 @@ using RdpClient.Core.Ssh;
 
 namespace RdpClient.Core.Tests;
 
-/// <summary>Tests that set a process-wide override (AppPaths, Log) run here, one at a time.</summary>
-[CollectionDefinition("AppPaths", DisableParallelization = true)]
-public sealed class AppPathsCollection;
-
 public sealed class LoggingTests : IDisposable
 {
     private readonly TempFolder _dir = new();
