@@ -602,7 +602,8 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnTreeMenuOpening(object sender, ContextMenuEventArgs e)
+    /// <summary>Also on Opened, which a menu opened from code (the self-test) raises instead of ContextMenuOpening.</summary>
+    private void OnTreeMenuOpening(object sender, RoutedEventArgs e)
     {
         var item = Selected;
         foreach (var entryItem in new[] { OpenItem, EditItem, DuplicateItem, DeleteItem })

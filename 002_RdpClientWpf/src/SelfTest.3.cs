@@ -392,6 +392,14 @@ internal sealed partial class SelfTest
         }
     }
 
+    /// <summary>The folders and the connections directly in "Order", in the order the store keeps.</summary>
+    private static IEnumerable<string> FolderNames() => AppServices.Connections.ChildFolders("Order").Select(ConnectionStore.NameOf);
+    private static IEnumerable<string> ConnectionNames() => AppServices.Connections.ChildEntries("Order").Select(e => e.Name);
+
+    /// <summary>The main window's row called name directly in folder; looked up afresh, as each change rebuilds the rows.</summary>
+    private static TreeItemViewModel Item(string folder, string name) =>
+        FindItem(((MainWindow)Application.Current.MainWindow).TreeItems, i => i.IsFolder && i.Path == folder)!.Children.First(c => c.Name == name);
+
     /// <summary>Finds the rows of a folder and of one of its children, and checks the hover on them.</summary>
     private Task CheckTreeHover(TreeView tree, TreeItemViewModel folder, TreeItemViewModel child)
     {
@@ -426,7 +434,7 @@ internal sealed partial class SelfTest
                 settings.RdpEnableNla = true;
                 settings.TerminalFontFamily = "Consolas";
                 settings.TerminalFontSize = 14;
-                settings.TerminalColors = TerminalColorScheme.GreenOnBlack;
+                settings.TerminalColors = TerminalColorScheme.Dark;
                 settings.SftpAlwaysOpen = false;
             });
             store.Upsert(rdp);
@@ -490,7 +498,7 @@ internal sealed partial class SelfTest
             store.Upsert(openSsh.Entry);
             var storedSsh = store.Find(ssh.Id)!;
             Check($"SSH overrides persist (size {storedSsh.TerminalFontSize}, scheme {storedSsh.TerminalColors}, font {storedSsh.TerminalFontFamily ?? "default"})",
-                storedSsh.TerminalFontSize == 18 && storedSsh.TerminalColors == TerminalColorScheme.Amber &&
+                storedSsh.TerminalFontSize == 18 && storedSsh.TerminalColors == TerminalColorScheme.Light &&
                 storedSsh.TerminalFontFamily is null);
 
             // A change of a default reaches only the connections that left it alone.
@@ -524,6 +532,61 @@ internal sealed partial class SelfTest
             store.Remove(rdp.Id);
             store.Remove(ssh.Id);
             AppServices.Settings.Save(saved);
+        }
+    }
+
+    /// <summary>
+    /// Has the dialog read its fields into Entry, as its Save button does. Save ends by setting DialogResult, which
+    /// throws on a dialog not shown with ShowDialog; the fields are read by then.
+    /// </summary>
+    private static void FocusForChanges(ConnectionDialog dialog)
+    {
+        try { dialog.SaveForTest(); }
+        catch (InvalidOperationException) { }
+    }
+
+    /// <summary>
+    /// Accent colours: each preset chosen in the settings gives the accent brushes a colour of its own, and "System"
+    /// brings back the Windows one. The accent from before is put back at the end.
+    /// </summary>
+    private async Task TestAccentColours()
+    {
+        var before = AppServices.Settings.Current.Accent;
+        var settings = new SettingsWindow { Owner = Application.Current.MainWindow, Topmost = true, Height = 900 };
+        // Applied now as well as through the settings, as UseTheme does.
+        void UseAccent(string accent)
+        {
+            AppServices.Settings.Update(s => s.Accent = accent);
+            AccentService.Apply(accent);
+        }
+        // A key that is not found reads as magenta, the same for every accent, so the check fails.
+        Color Accent() => settings.TryFindResource("AccentFillColorDefaultBrush") is SolidColorBrush b ? b.Color : Colors.Magenta;
+        try
+        {
+            settings.Show();
+            UseAccent(AccentPresets.System);
+            var system = Accent();
+            var colours = new List<Color>();
+            foreach (var (name, _) in AccentPresets.All)
+            {
+                UseAccent(name);
+                await Task.Delay(500);
+                colours.Add(Accent());
+                Capture(settings, $"settings-accent-{name}.png".ToLowerInvariant());
+            }
+            Check($"accent colours: each preset colours the accent brushes ({string.Join(", ", colours)})",
+                colours.Distinct().Count() == AccentPresets.All.Count);
+            UseAccent(AccentPresets.System);
+            Check($"accent colours: \"System\" brings back the Windows accent ({Accent()}, was {system})", Accent() == system);
+        }
+        catch (Exception ex)
+        {
+            Check($"accent colours ({ex.GetType().Name}: {ex.Message})", false);
+        }
+        finally
+        {
+            settings.Close();
+            UseAccent(before);
         }
     }
 }

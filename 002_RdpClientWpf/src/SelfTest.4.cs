@@ -150,13 +150,13 @@ internal sealed partial class SelfTest
             await Task.Delay(700);
             CaptureTerminal(window, view, "ssh-highlight-light.png");
 
-            AppServices.Settings.Update(stored => stored.TerminalHighlight = TerminalHighlight.High);
+            AppServices.Settings.Update(stored => stored.TerminalHighlight = TerminalHighlight.NetworkDevices);
             await Task.Delay(300);
             Check("highlighting: changing the setting applies to the open tab",
-                view.HighlightPresetForTest == TerminalHighlight.High);
+                view.HighlightPresetForTest == TerminalHighlight.NetworkDevices);
 
             // A per-connection value is set and pushed through Upsert. The open tab must then
-            // follow it over the global High set just before.
+            // follow it over the global NetworkDevices set just before.
             entry.TerminalHighlight = TerminalHighlight.Off;
             AppServices.Connections.Upsert(entry);
             await Task.Delay(300);
@@ -274,7 +274,7 @@ internal sealed partial class SelfTest
 
             // Start with "reopen them" - simulated by closing everything and restoring.
             foreach (var tab in window.TabsForTest.ToList()) window.CloseTab(tab, activate: false);
-            AppServices.Settings.Update(s => s.Startup = StartupBehavior.ReopenTabs);
+            AppServices.Settings.Update(s => s.Startup = StartupBehavior.ReopenLast);
             var opened = window.OpenStartupConnections();
             await Task.Delay(300);
             Check($"startup \"reopen\" brings back the same tabs (C, B, A: {string.Join(", ", window.TabsForTest.Select(t => (string)t.Header!))}) with B active",
@@ -288,7 +288,7 @@ internal sealed partial class SelfTest
             var settings = window.OpenSettings();
             settings.Topmost = true;
             await Task.Delay(500);
-            settings.SetStartupForTest(StartupBehavior.Connections);
+            settings.SetStartupForTest(StartupBehavior.OpenSelected);
             await Task.Delay(300);
             Check("choosing \"Open these connections\" shows the connection list",
                 settings.StartupPanelForTest.Visibility == Visibility.Visible);
@@ -300,7 +300,7 @@ internal sealed partial class SelfTest
             // checked at the final startup run.
             var chosen = AppServices.Settings.Current.StartupConnections.ToHashSet();
             Check("checking a connection and a folder selects them (saved)",
-                AppServices.Settings.Current.Startup == StartupBehavior.Connections
+                AppServices.Settings.Current.Startup == StartupBehavior.OpenSelected
                 && chosen.SetEquals(new[] { entryA.Id, entryB.Id, entryC.Id }));
 
             foreach (var theme in new[] { ThemePreference.Dark, ThemePreference.Light })
@@ -329,10 +329,10 @@ internal sealed partial class SelfTest
             foreach (var entry in entries) store.Remove(entry.Id);
             // An InvalidOperationException from DeleteFolder is swallowed, so the remaining
             // cleanup still runs.
-            try { store.DeleteFolder("Startup", removeContents: false); } catch (InvalidOperationException) { }
+            try { store.DeleteFolder("Startup", moveContentsToParent: false); } catch (InvalidOperationException) { }
             AppServices.Settings.Update(s =>
             {
-                s.Startup = StartupBehavior.Nothing;
+                s.Startup = StartupBehavior.None;
                 // The startup lists hold ids of the entries just removed, so they are emptied.
                 s.StartupConnections = [];
                 s.LastOpenTabs = [];

@@ -16,7 +16,7 @@ namespace RdpClient.Wpf;
 /// </summary>
 internal sealed partial class SelfTest
 {
-    async Task RunTests()
+    private async Task TestCredentialsAndBackup()
     {
         var vault = AppServices.Vault;
         // 18 random bytes encode to 24 Base64 characters with no padding. The same value has to
@@ -41,7 +41,7 @@ internal sealed partial class SelfTest
             shared = new ConnectionEntry { Name = "Shared login test", Host = "creds.invalid", Username = "own-user" };
             AppServices.Connections.Upsert(shared);
 
-            Application.Current.Dispatcher.BeginInvoke(CredentialsUi.ShowManager);
+            _ = Application.Current.Dispatcher.BeginInvoke(CredentialsUi.ShowManager);
             manager = await WaitForWindow(w => w.Title == "Credentials");
             Check("credentials: the manager opens", manager != null);
             if (manager == null) return;
@@ -85,7 +85,7 @@ internal sealed partial class SelfTest
             // The manager must be hidden before it is reopened, or the wait below could find the
             // old window. The IsVisible test there guards the same thing.
             await WaitUntil(() => !manager!.IsVisible);
-            Application.Current.Dispatcher.BeginInvoke(CredentialsUi.ShowManager);
+            _ = Application.Current.Dispatcher.BeginInvoke(CredentialsUi.ShowManager);
             manager = await WaitForWindow(w => w.Title == "Credentials" && w.IsVisible);
             var list = manager == null ? null : Descendants<ListView>(manager).FirstOrDefault();
             Check("credentials: the list shows who uses it",
@@ -119,7 +119,7 @@ internal sealed partial class SelfTest
             // runs get the real picker.
             VaultUi.PickFileForTest = _ => backupFile;
 
-            Application.Current.Dispatcher.BeginInvoke(VaultUi.BackupVault);
+            _ = Application.Current.Dispatcher.BeginInvoke(VaultUi.BackupVault);
             Window? backedUp = await WaitForWindow(w => w.Title == "Vault backed up");
             Check("vault backup: written and still encrypted",
                 backedUp != null && File.Exists(backupFile) &&
@@ -129,7 +129,7 @@ internal sealed partial class SelfTest
             // The secret is changed after the backup, so only a genuine restore can bring
             // "in-the-backup" back.
             vault.Save(backedUpId, "changed-later");
-            Application.Current.Dispatcher.BeginInvoke(VaultUi.RestoreVault);
+            _ = Application.Current.Dispatcher.BeginInvoke(VaultUi.RestoreVault);
             Window? confirm = await WaitForWindow(w => w.Title == "Restore vault?");
             Check("vault restore: asks before replacing the vault", confirm != null);
             if (confirm == null) return;

@@ -17,7 +17,7 @@ internal sealed partial class SelfTest
     /// Any exception becomes one failed check, and the finally block always clears the credentials
     /// hook, even on the early return.
     /// </summary>
-    private async Task RunAsync(MainWindow window)
+    private async Task TestFileManager(MainWindow window)
     {
         try
         {
@@ -37,7 +37,7 @@ internal sealed partial class SelfTest
             window.OpenSession(entry, remember: false);
 
             // Wait for the new tab to appear.
-            await WaitFor(() => window.TabCount > before, timeoutSeconds: 10);
+            await WaitFor(() => window.TabCount > before, seconds: 10);
 
             // The file manager: a button next to the tab close one, resizable sidebar, and an
             // empty state until the shell reaches (needs a shell, which this server lacks).
@@ -126,11 +126,11 @@ internal sealed partial class SelfTest
                 new("deploy.sh", "/home/selftest/deploy.sh", RemoteEntryKind.File, 4_812,
                     mtime.AddDays(-1), 0x1ED, false),
                 new("logs", "/home/selftest/logs", RemoteEntryKind.Directory, 4096, mtime, 0x1ED, false),
-                new("www", "/home/selftest/www", RemoteEntryKind.Symlink, 12, mtime, 0x1FF, true),
+                new("www", "/home/selftest/www", RemoteEntryKind.SymbolicLink, 12, mtime, 0x1FF, true),
                 new("projects", "/home/selftest/projects", RemoteEntryKind.Directory, 4096, mtime.AddDays(-10), 0x1C0, false),
                 new(".bashrc", "/home/selftest/.bashrc", RemoteEntryKind.File, 3771,
                     mtime.AddDays(-90), 0x1A4, false),
-                new("current", "/home/selftest/current", RemoteEntryKind.Symlink, 9, mtime, 0x1FF, false)
+                new("current", "/home/selftest/current", RemoteEntryKind.SymbolicLink, 9, mtime, 0x1FF, false)
             });
             await Task.Delay(300);
             // Eight entries go in, and only ".bashrc" starts with a dot, so 7 remain.
@@ -189,8 +189,8 @@ internal sealed partial class SelfTest
                 window.Activate();
                 foreach (var (file, open) in new (string, Func<ContextMenu?>)[]
                     {
-                         ("files-menu-item", view.OpenItemMenuForTest),
-                         ("files-menu-folder", view.OpenFolderMenuForTest),
+                         ("files-menu-item", () => panel.OpenItemMenuForTest(true)),
+                         ("files-menu-folder", () => panel.OpenItemMenuForTest(false)),
                          ("files-menu-more", panel.OpenMoreMenuForTest)
                     })
                 {
@@ -261,7 +261,7 @@ internal sealed partial class SelfTest
             window.OpenSession(entry, remember: false);
             // Waits on the connect log rather than TabCount. A count above two is taken as the new
             // tab's own attempt.
-            await WaitFor(() => CountLog("SSH connect to 127.0.0.1") > 2, timeoutSeconds: 10);
+            await WaitFor(() => CountLog("SSH connect to 127.0.0.1") > 2, seconds: 10);
             var freshTab = tabs.Items.OfType<TabItem>()
                 .FirstOrDefault(t => t.Tag is SshSessionView);
             await Task.Delay(300);

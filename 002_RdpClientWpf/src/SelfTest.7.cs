@@ -15,7 +15,7 @@ internal sealed partial class SelfTest
     /// Checks run in a fixed order on one window, and the connect-log counts they expect (1 to 4)
     /// add up across the whole run, so reordering or dropping a step shifts every later threshold.
     /// </summary>
-    private async Task RunAsync(MainWindow window)
+    private async Task TestReconnect(MainWindow window)
     {
         // Open RDP tab #1 against a host that never answers (TEST-NET-1, RFC 5737):
         // the attempt stays in Connecting until it times out, which is the window we need

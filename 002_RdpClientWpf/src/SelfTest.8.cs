@@ -20,7 +20,7 @@ namespace RdpClient.Wpf;
 /// </summary>
 internal sealed partial class SelfTest
 {
-    public async Task RunAsync()
+    private async Task TestSshKeys(MainWindow owner)
     {
         var vault = AppServices.Vault;
         // 18 random bytes encode to 24 Base64 characters with no padding.
@@ -64,7 +64,7 @@ internal sealed partial class SelfTest
                 // called here. This method keeps running and drives the dialog, and generated is
                 // set only once the dialog closes.
                 _ = Application.Current.Dispatcher.BeginInvoke(new Func<VaultSshKey?>(() =>
-                    generated = SshKeysUi.Generate(null, "tester@selftest")));
+                    generated = SshKeysUi.GenerateKey("tester@selftest")));
                 var generate = await WaitForWindow(w => w.Title == "Generate SSH key", 8000);
                 Check("ssh keys: the generate dialog opens (Ed25519 first)",
                     generate is not null && Descendants<ComboBox>(generate).First().SelectedIndex == 0);
@@ -120,7 +120,7 @@ internal sealed partial class SelfTest
                 if (manager is null || list is null) return;
                 // The export acts on the selected row, so the generated key is chosen. The null
                 // check above makes the ! safe to use here.
-                list.SelectedItem = list.Items.OfType<SshKeysUi.KeyRow>().First(r => r.Id == generated!.Id);
+                list.SelectedItem = list.Items.OfType<SshKeysUi.KeyRow>().First(r => r.Key.Id == generated!.Id);
                 await Task.Delay(300);
                 Capture(manager, "ssh-keys-manager.png");
 

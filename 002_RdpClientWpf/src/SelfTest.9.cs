@@ -5,18 +5,11 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 using Forms = System.Windows.Forms;
-using RdpClient.Core.Hosting;
-using RdpClient.Core.Keyboard;
 using RdpClient.Core.Models;
-using RdpClient.Core.Native;
-using RdpClient.Core.Rdp;
 using RdpClient.Core.Security;
 using RdpClient.Core.Settings;
-using RdpClient.Core.Snippets;
 using RdpClient.Core.Ssh;
 using RdpClient.Core.Storage;
-using RdpClient.Core.Vault;
-using RdpClient.Core.Vnc;
 using RdpClient.Wpf.Services;
 using RdpClient.Wpf.ViewModels;
 using RdpClient.Wpf.Views;
@@ -30,7 +23,7 @@ internal sealed partial class SelfTest
     /// Imports a .rubyremote file through the same importer the app uses, shows the import window
     /// and captures it, in both themes — it changes the live theme while it runs.
     /// </summary>
-    private async Task ImportPreviewAsync()
+    private async Task TestTransfer()
     {
         var folder = Path.Combine(_outDir, "transfer");
         Directory.CreateDirectory(folder);
@@ -56,7 +49,7 @@ internal sealed partial class SelfTest
         source.Upsert(shell);
 
         var file = Path.Combine(folder, "export.rubyremote");
-        ConnectionExport.FromFolder(source, "", sourceName: "selftest").Save(file);
+        ConnectionExport.FromFolder(source, "", appVersion: "selftest").Save(file);
         var text = File.ReadAllText(file);
         // Any "password" text fails this check, field names included. "BEGIN" catches key text in
         // a PEM-style block.
@@ -92,7 +85,7 @@ internal sealed partial class SelfTest
         Check("summary mentions passwords", ConnectionTransferUi.Summary(added).Contains("Passwords aren't in export files"));
 
         // One connection the app's store already holds, to show the Replace choice enabled and counted.
-        var anEntry = web.Clone(keepId: false);
+        var anEntry = web.Clone();
         anEntry.Group = "";
         AppServices.Connections.Upsert(anEntry);
 

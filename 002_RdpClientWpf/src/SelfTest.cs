@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Threading;
 using RdpClient.Core.Diagnostics;
 using RdpClient.Core.Models;
@@ -41,6 +42,12 @@ internal sealed partial class SelfTest
     /// With no list, every area is wanted.
     /// </summary>
     private bool Want(string area) => _areas is null || _areas.Contains(area);
+    /// <summary>
+    /// Exactly the areas Run asks <see cref="Want"/> about: a name that ran nothing would hide a mistyped one.
+    /// </summary>
+    private static readonly string[] Areas = ["keys", "layout", "window", "folders", "dialogs", "tree", "rdp", "ssh", "settings", "startup", "vault", "transfer"];
+    /// <summary>Other words for an area, each mapped to a name in <see cref="Areas"/>. None so far.</summary>
+    private static readonly Dictionary<string, string> AreaAliases = new(StringComparer.OrdinalIgnoreCase);
     private SelfTest(string outDir, string? only)
     {
         _outDir = outDir;
@@ -70,6 +77,50 @@ internal sealed partial class SelfTest
     private static extern bool SetForegroundWindow(nint hwnd);
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern void mouse_event(uint flags, int dx, int dy, uint data, nint extra);
+    [System.Runtime.InteropServices.DllImport("dwmapi.dll")]
+    private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, [System.Runtime.InteropServices.Out] int[] rect, int size);
+
+    /// <summary>One line in the report per check, in run order. A failed one makes the run exit with 2.</summary>
+    private void Check(string name, bool ok)
+    {
+        _report.Add((ok ? "PASS " : "FAIL ") + name);
+        if (!ok) _failed = true;
+    }
+
+    /// <summary>
+    /// A screen grab of the window as it shows, title bar and all: a render would leave out the remote desktop and the
+    /// terminal page, which draw in windows of their own. Hence the main window kept above the others.
+    /// </summary>
+    private void Capture(Window window, string fileName)
+    {
+        window.UpdateLayout();
+        // DWMWA_EXTENDED_FRAME_BOUNDS: the visible frame in screen pixels, left, top, right and bottom, without the
+        // invisible resize border. It fails for a window that is not shown, which has no handle.
+        var r = new int[4];
+        if (DwmGetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(window).Handle, 9, r, 16) != 0)
+            _report.Add($"screenshot {fileName} failed: the window is not shown");
+        else
+            CaptureScreen(new Rect(r[0], r[1], r[2] - r[0], r[3] - r[1]), fileName);
+    }
+
+    /// <summary>
+    /// The lines written to the log since the run started that contain the text; the counts add up over the run.
+    /// </summary>
+    private int CountLog(string text)
+    {
+        try
+        {
+            // The log is appended to while this reads.
+            using var stream = new FileStream(Log.CurrentFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            stream.Seek(_logStart, SeekOrigin.Begin);
+            using var reader = new StreamReader(stream);
+            var count = 0;
+            for (var line = reader.ReadLine(); line is not null; line = reader.ReadLine())
+                if (line.Contains(text, StringComparison.Ordinal)) count++;
+            return count;
+        }
+        catch (IOException) { return 0; }
+    }
 
     /// <summary>The folder `--selftest` writes to, whether or not it was given one.</summary>
     private static string OutputFolder(string[] args, int index) =>
@@ -252,7 +303,7 @@ internal sealed partial class SelfTest
     {
         var dialog = new ConnectionDialog(
             AppServices.Settings.Current.NewConnection("Clients/Contoso", ConnectionProtocol.Rdp),
-            editing: true, favouriteChecked: false, AppServices.Connections.Groups());
+            false, false, AppServices.Connections.Groups());
         dialog.Show();
         await Task.Delay(700);
         Capture(dialog, $"connection-dialog-{theme}.png".ToLowerInvariant());
@@ -280,7 +331,7 @@ internal sealed partial class SelfTest
                 Name = "Key layout", Host = "192.0.2.20", Protocol = ConnectionProtocol.Ssh, Username = "tester",
                 UsePrivateKey = withKey, SshKeyId = withKey ? Guid.NewGuid() : null,
             };
-            var sshDialog = new ConnectionDialog(ssh, editing: false, favouriteChecked: false, AppServices.Connections.Groups());
+            var sshDialog = new ConnectionDialog(ssh, true, false, AppServices.Connections.Groups());
             sshDialog.Show();
             await Task.Delay(600);
             // When the panel is not found, none of the key checks run and nothing fails.
@@ -332,7 +383,7 @@ internal sealed partial class SelfTest
         var settings = window.OpenSettings();
         settings.Topmost = true;
         await Task.Delay(500);
-        settings.SetStartupForTest(StartupBehavior.OneConnection);
+        settings.SetStartupForTest(StartupBehavior.OpenSelected);
         await Task.Delay(300);
         settings.CheckStartupFolderForTest("Self-test");
         Check("startup list shows the connections", settings.StartupPanelForTest.Visibility == Visibility.Visible);
@@ -396,6 +447,13 @@ internal sealed partial class SelfTest
         Check("idle timeout (3/3) is not treated as a takeover",
             !view.IsTakenOver && view.State == Views.SessionState.Failed && !view.CloseTabButtonVisibleForTest);
     }
+    /// <summary>A point of the window on the screen in DIPs, the unit of SystemParameters.PrimaryScreenWidth.</summary>
+    private static Point PointToScreen(Window window, Point point)
+    {
+        var pixels = window.PointToScreen(point);
+        var dpi = VisualTreeHelper.GetDpi(window);
+        return new(pixels.X / dpi.DpiScaleX, pixels.Y / dpi.DpiScaleY);
+    }
     private static async Task Press(params byte[] keys)
     {
         // Flag 0 presses a key and flag 2 (KEYEVENTF_KEYUP) releases it. Keys are released in
@@ -415,8 +473,9 @@ internal sealed partial class SelfTest
             {
                 var elementPoint = window.Tree.TranslatePoint(new Point(60, 10), window);
                 var point = PointToScreen(window, elementPoint);
-                mouse_event(0x0002, (int)(point.X * 65535 / System.Windows.SystemParameters.PrimaryScreenWidth), (int)(point.Y * 65535 / System.Windows.SystemParameters.PrimaryScreenHeight), 0, 0);
-                // 0x0002 and 0x0004 are the left button going down and then up.
+                mouse_event(0x8003, (int)(point.X * 65535 / System.Windows.SystemParameters.PrimaryScreenWidth), (int)(point.Y * 65535 / System.Windows.SystemParameters.PrimaryScreenHeight), 0, 0);
+                // 0x0002 and 0x0004 are the left button going down and then up; 0x8001 (absolute move)
+                // takes the cursor to the point first, else the press lands wherever the cursor is.
                 mouse_event(0x0004, 0, 0, 0, 0);
             }
             await Task.Delay(900);
@@ -436,7 +495,7 @@ internal sealed partial class SelfTest
         {
             // Queued before the message is shown, so it can still close the message if showing it
             // does not return until its window is closed.
-            window.Dispatcher.BeginInvoke(async () => { await Task.Delay(300); Owned<Window>(null)?.Close(); });
+            _ = window.Dispatcher.BeginInvoke(async () => { await Task.Delay(300); Owned<Window>(null)?.Close(); });
             Services.Dialogs.Message("Shortcut test", "Closes by itself.");
             await Task.Delay(500);
             SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);

@@ -385,7 +385,7 @@ public partial class RdpSessionView : UserControl, ISessionView
             var options = AppServices.Settings.Current.OptionsFor(AppServices.Connections.Find(Entry.Id) ?? Entry);
             rdp.Connect(new RdpConnectOptions
             {
-                Host = Entry.Host,
+                Host = Entry.Host.Trim(),
                 Port = Entry.EffectivePort,
                 UserName = user,
                 Domain = domain,
