@@ -130,6 +130,8 @@ public static partial class Dialogs
             WindowStartupLocation = Owner is { IsVisible: true } ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
             Owner = Owner is { IsVisible: true } owner ? owner : null,
         };
+        // Fluent's window style leaves the background to the Windows 11 backdrop, drawn only with Application.ThemeMode set (the theme is merged by hand): black without this.
+        window.SetResourceReference(Control.BackgroundProperty, "SolidBackgroundFillColorBaseBrush");
         return (window, content, buttons);
     }
 
