@@ -346,10 +346,12 @@ public partial class RdpSessionView : UserControl, ISessionView
                 {
                     // A user name from the prompt is stored only when the entry had none, so an
                     // existing user name is never overwritten.
-                    if (String.IsNullOrWhiteSpace(Entry.Username) && !String.IsNullOrWhiteSpace(user))
+                    // The stored copy: this tab's own is stale once the connection was saved again (edited).
+                    var stored = AppServices.Connections.Find(Entry.Id) ?? Entry;
+                    if (String.IsNullOrWhiteSpace(stored.Username) && !String.IsNullOrWhiteSpace(user))
                     {
-                        Entry.Username = user;
-                        AppServices.Connections.Upsert(Entry);
+                        stored.Username = user;
+                        AppServices.Connections.Upsert(stored);
                     }
                     VaultUi.TrySave(Entry.Id, password);
                 }

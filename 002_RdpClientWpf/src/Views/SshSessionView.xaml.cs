@@ -557,7 +557,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         string? secret = login.Password;   // password, or the key passphrase for a key login
         string? privateKey = null;
 
-        if (Entry.UsePrivateKey)
+        if ((AppServices.Connections.Find(Entry.Id) ?? Entry).UsePrivateKey)
         {
             privateKey = AppServices.Vault.PrivateKeyFor(
                 AppServices.Connections.Find(Entry.Id) ?? Entry);
@@ -826,10 +826,12 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
 
     private void SaveCredentials(string userName, string secret)
     {
-        if (string.IsNullOrWhiteSpace(Entry.Username) && !string.IsNullOrWhiteSpace(userName))
+        // The stored copy: this tab's own is stale once the connection was saved again (edited, its key moved).
+        var stored = AppServices.Connections.Find(Entry.Id) ?? Entry;
+        if (string.IsNullOrWhiteSpace(stored.Username) && !string.IsNullOrWhiteSpace(userName))
         {
-            Entry.Username = userName;
-            AppServices.Connections.Upsert(Entry);
+            stored.Username = userName;
+            AppServices.Connections.Upsert(stored);
         }
         VaultUi.TrySave(Entry.Id, secret);
     }
