@@ -649,12 +649,13 @@ public partial class MainWindow : Window
     private void NewFolder()
     {
         var parent = SelectedFolder;
-        if (new FolderDialog(parent) { Owner = this }.ShowDialog() == true && parent.Length > 0)
-        {
-            // The new folder shows inside its parent.
+        var store = AppServices.Connections;
+        if (Dialogs.PromptNewFolderName(parent, text => store.FolderExists(ConnectionStore.Combine(parent, text))) is not { } name)
+            return;
+        // Opened first, so the rebuild that adding sets off shows the new folder inside its parent.
+        if (parent.Length > 0)
             _expanded.Add(parent);
-            RebuildTree();
-        }
+        store.AddFolder(parent, name);
     }
 
     private void RenameFolder(TreeItemViewModel folder)

@@ -9,9 +9,14 @@ namespace RdpClient.Wpf.Services;
 public static partial class Dialogs
 {
     /// <summary>A single-line text prompt, validated when the primary button is pressed. Returns null if the user backs out.</summary>
-    public static string? PromptValidatedText(string title, string intro, string label, string initial, string primary, Func<string, string?> validate)
+    public static string? PromptValidatedText(string title, string intro, string label, string initial, string primary, Func<string, string?> validate) =>
+        PromptValidatedText<Window>(title, intro, label, initial, primary, validate);
+
+    /// <summary>The same prompt, in a window of type <typeparamref name="T"/>.</summary>
+    public static string? PromptValidatedText<T>(string title, string intro, string label, string initial, string primary, Func<string, string?> validate)
+        where T : Window, new()
     {
-        (Window window, StackPanel content, StackPanel buttons) = Create(title);
+        (Window window, StackPanel content, StackPanel buttons) = Create<T>(title);
         if (!string.IsNullOrEmpty(intro))
             content.Children.Add(Text(intro, 0.75));
 
@@ -44,7 +49,7 @@ public static partial class Dialogs
 
     /// <summary>"New folder": where it will go, and the name.</summary>
     public static string? PromptNewFolderName(string parent, Func<string, bool> existsInParent) =>
-        PromptValidatedText(
+        PromptValidatedText<Views.FolderDialog>(
             parent.Length == 0 ? "New folder" : "New subfolder",
             parent.Length == 0 ? "" : "In " + parent.Replace("/", " › "),
             "Folder name", "", "Create",

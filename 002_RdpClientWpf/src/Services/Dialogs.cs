@@ -89,7 +89,10 @@ public static partial class Dialogs
     /// The button bar is a LayerFillColorDefaultBrush band bleeding to the window edges, separated from
     /// the content by a DividerStrokeColorDefaultBrush line.
     /// </remarks>
-    internal static (Window Window, StackPanel Content, StackPanel Buttons) Create(string title)
+    internal static (Window Window, StackPanel Content, StackPanel Buttons) Create(string title) => Create<Window>(title);
+
+    /// <summary>The same, as a window of type <typeparamref name="T"/>, which tells it apart (e.g. <see cref="Views.FolderDialog"/>).</summary>
+    internal static (Window Window, StackPanel Content, StackPanel Buttons) Create<T>(string title) where T : Window, new()
     {
         // With SizeToContent, text only wraps once MaxWidth is reached. MinWidth stops short
         // messages from giving a narrow window.
@@ -119,7 +122,7 @@ public static partial class Dialogs
 
         // The owner is used only if it is visible, because WPF rejects an Owner window that has
         // never been shown. Otherwise the dialog centers on the screen.
-        Window window = new()
+        T window = new()
         {
             Title = title,
             Content = root,
