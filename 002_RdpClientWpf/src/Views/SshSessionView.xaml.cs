@@ -551,16 +551,15 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             return;
         }
         // The current stored entry is used so edits made since the tab opened apply.
-        ConnectionLogin login = AppServices.Vault.LoginFor(
-            AppServices.Connections.Find(Entry.Id) ?? Entry);
+        var stored = AppServices.Connections.Find(Entry.Id) ?? Entry;
+        ConnectionLogin login = AppServices.Vault.LoginFor(stored);
         userName = login.UserName;
         string? secret = login.Password;   // password, or the key passphrase for a key login
         string? privateKey = null;
 
-        if ((AppServices.Connections.Find(Entry.Id) ?? Entry).UsePrivateKey)
+        if (stored.UsePrivateKey)
         {
-            privateKey = AppServices.Vault.PrivateKeyFor(
-                AppServices.Connections.Find(Entry.Id) ?? Entry);
+            privateKey = AppServices.Vault.PrivateKeyFor(stored);
             if (privateKey is null)
             {
                 SetState(SessionState.Failed, "This connection uses a private key, but none is stored in the vault. Edit the connection and import the key again.");
