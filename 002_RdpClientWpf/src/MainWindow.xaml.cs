@@ -294,8 +294,8 @@ public partial class MainWindow : Window
     /// <summary>The visible title: the name, plus the reconnect progress while a session reconnects by itself.</summary>
     private static string TabTitle(TabItem? tab) => tab?.Tag switch
     {
-        RdpSessionView { ReconnectStatus: { } status } => $"{tab.Header} – {status}",
-        SshSessionView { ReconnectStatus: { } status } => $"{tab.Header} – {status}",
+        RdpSessionView { State: SessionState.Connecting, ReconnectStatus: { } status } => $"{tab.Header} – {status}",
+        SshSessionView { State: SessionState.Connecting, ReconnectStatus: { } status } => $"{tab.Header} – {status}",
         _ => tab?.Header as string ?? "",
     };
 
@@ -642,7 +642,10 @@ public partial class MainWindow : Window
         if (!Dialogs.Confirm("Delete connection", $"Delete \"{entry.DisplayName}\"? Its saved password and key are deleted too.", "Delete", dangerous: true))
             return;
         AppServices.Connections.Remove(entry.Id);
-        // Removes the password and the connection's own key; nothing happens while the vault is locked.
+        // Removes the password and the connection's own key, which a locked vault would keep: ask to
+        // unlock first. Declined, the connection is deleted all the same.
+        if (AppServices.Vault.Exists)
+            VaultUi.EnsureUnlocked(offerCreate: false);
         AppServices.Vault.Delete(entry.Id);
     }
 

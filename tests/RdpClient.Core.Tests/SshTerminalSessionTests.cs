@@ -89,6 +89,14 @@ public class SshTerminalSessionTests
     }
 
     [Fact]
+    public async Task A_wrong_key_passphrase_fails_as_an_authentication_error()
+    {
+        var key = SshKeyMaterial.Generate(SshKeyType.Ed25519, "tester@test");
+        using var session = _server.Session(new SshCredentials(_server.User, null, key.ToOpenSsh("right one"), "wrong one"));
+        await Assert.ThrowsAsync<SshAuthenticationException>(() => session.ConnectAsync(80, 24));
+    }
+
+    [Fact]
     public async Task An_unknown_host_key_is_offered_and_trusted_on_accept_and_only_then_opens_sftp()
     {
         var store = new KnownHostsStore(Path.Combine(_server.Root, Guid.NewGuid() + ".json"));

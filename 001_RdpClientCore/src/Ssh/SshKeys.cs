@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -12,12 +13,19 @@ public static class SshKeys
     /// <summary>
     /// Parses the key text. Parsing the text (rather than wrapping an already loaded key) lets
     /// SSH.NET offer rsa-sha2-256/512 for RSA keys, which servers that refuse SHA-1 need. A
-    /// missing or wrong passphrase throws SSH.NET's own exceptions.
+    /// missing passphrase throws SshPassPhraseNullOrEmptyException; a wrong one throws
+    /// SshAuthenticationException, which the login's passphrase prompt answers (SSH.NET itself
+    /// reports it as a plain SshException or a CryptographicException).
     /// </summary>
     public static PrivateKeyFile Load(string keyText, string? passphrase)
     {
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(keyText));
-        return new PrivateKeyFile(stream, string.IsNullOrEmpty(passphrase) ? null : passphrase);
+        try { return new PrivateKeyFile(stream, string.IsNullOrEmpty(passphrase) ? null : passphrase); }
+        catch (Exception ex) when (!string.IsNullOrEmpty(passphrase)
+            && ex is CryptographicException or SshException and not SshAuthenticationException)
+        {
+            throw new SshAuthenticationException("The key passphrase is wrong.", ex);
+        }
     }
 
     /// <summary>
