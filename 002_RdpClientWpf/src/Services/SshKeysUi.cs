@@ -408,7 +408,7 @@ public static class SshKeysUi
             return loaded;
         }
         catch (NotSupportedException ex) { Dialogs.Message("Can't use this key here", ex.Message); return null; }
-        catch (Exception ex) when (ex is SshException or ArgumentException or FormatException or InvalidOperationException)
+        catch (Exception ex) when (ex is SshException or System.Security.Cryptography.CryptographicException or ArgumentException or FormatException or OverflowException or InvalidOperationException)
         {
             Dialogs.Message("Unreadable key", "The stored key couldn't be read: " + ex.Message);
             return null;

@@ -787,6 +787,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             {
                 Log.Info($"SSH reconnected to {Entry.Host}:{Entry.EffectivePort} (attempt {attempt}).");
                 _autoReconnect = null;
+                ReconnectStatus = null;
                 return;
             }
             // No point hammering with the same credentials, or past a host key that needs a

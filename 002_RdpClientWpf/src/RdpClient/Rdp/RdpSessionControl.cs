@@ -148,10 +148,15 @@ public sealed class RdpSessionControl : System.Windows.Forms.UserControl, IRdpEv
         TrySet(() => ocx.AdvancedSettings9.BandwidthDetection = true);
         TrySet(() => ocx.AdvancedSettings8.NetworkConnectionType = 7);
 
-        // A null or empty password sets nothing on the control.
+        // A null or empty password clears the one an earlier Connect set, so a reused control
+        // offers no old password to this server.
         if (!string.IsNullOrEmpty(options.Password))
         {
             ((IMsTscNonScriptable)_ax.GetOcxObject()!).SetClearTextPassword(options.Password);
+        }
+        else
+        {
+            ((IMsRdpClientNonScriptable)_ax.GetOcxObject()!).ResetPassword();
         }
 
         // The log records only whether a password was given, never its value.
