@@ -343,6 +343,8 @@ public sealed class ConnectionStore
             // are only implied by connections become explicit at the new level. Deleting "a/b"
             // turns "a/b/c" into "a/c".
             var subfolders = Groups().Where(g => g.StartsWith(p + "/", StringComparison.OrdinalIgnoreCase)).ToList();
+            // Its own connections join the parent's, where a position from this folder means nothing (as in MoveEntry).
+            foreach (var entry in _items.Where(c => string.Equals(c.Group, p, StringComparison.OrdinalIgnoreCase))) entry.SortOrder = null;
             foreach (var entry in _items.Where(c => IsSameOrInside(c.Group, p)))
                 entry.Group = ConnectionEntry.NormalizeGroup(parent + entry.Group[p.Length..]); // the folder's own segment drops out of the path
             _folders.RemoveWhere(f => IsSameOrInside(f, p));
