@@ -47,7 +47,7 @@ public static partial class Log
 
     /// <summary>Log name derives from the product name so a rebrand touches one place.</summary>
     private static readonly string FilePrefix =
-        string.Concat("RubyRemote".ToLowerInvariant(), "-");
+        AppInfo.DisplayName.ToLowerInvariant() + "-";
 
     /// <summary>
     /// Serialises appends from concurrent callers and guards the one-time prune flag.
@@ -124,17 +124,17 @@ public static partial class Log
             m.Groups["name"].Value + m.Groups["sep"].Value + "[redacted]");
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"-----BEGIN [A-Z0-9 ]*PRIVATE KEY-----.*?(-----END [A-Z0-9 ]*PRIVATE KEY-----|$)", RegexOptions.Singleline)]
+    [GeneratedRegex(@"-----BEGIN [A-Z0-9 ]*PRIVATE KEY-----.*?(-----END [A-Z0-9 ]*PRIVATE KEY-----|$)", RegexOptions.Singleline)]
     private static partial Regex PemBlock();
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"PuTTY-User-Key-File-\d+:.*", RegexOptions.Singleline)]
+    [GeneratedRegex(@"PuTTY-User-Key-File-\d+:.*", RegexOptions.Singleline)]
     private static partial Regex PuttyKey();
 
     /// <summary>
     /// "token: abc123" becomes "token: [redacted]" and "passphrase=set" stays, but
     /// "password=settings" is masked because the lookahead needs a word boundary.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"(?<name>\b(?:password|passwd|pwd|passphrase|secret|token)s?""?)(?<sep>\s*[=:]\s*)(?!(?:set|none|yes|no|true|false)\b)(?<value>""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<name>\b(?:password|passwd|pwd|passphrase|secret|token)s?""?)(?<sep>\s*[=:]\s*)(?!(?:set|none|yes|no|true|false)\b)(?<value>""[^""]*""|'[^']*'|\S+)", RegexOptions.IgnoreCase)]
     private static partial Regex SecretValue();
 
     private static void Prune()

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Konscious.Security.Cryptography;
 using RdpClient.Core.Models;
 using RdpClient.Core.Storage;
 
@@ -130,7 +131,7 @@ public sealed class EncryptedVault
         var passwordBytes = Encoding.UTF8.GetBytes(password);
         try
         {
-            using var kdf = new global::Konscious.Security.Cryptography.Argon2id(passwordBytes)
+            using var kdf = new Argon2id(passwordBytes)
             {
                 Salt = header.Salt,
                 MemorySize = header.Kdf.MemoryKiB,
@@ -238,9 +239,8 @@ public sealed class EncryptedVault
             var header = file is null ? null : HeaderOf(file);
             if (header is null)
                 throw new InvalidOperationException("This vault was made by an older version and can't be opened.");
-            var h = header;
-            var key = DeriveKey(masterPassword, h);
-            var payload = DecryptPayload(key, h, file!);
+            var key = DeriveKey(masterPassword, header);
+            var payload = DecryptPayload(key, header, file!);
             if (payload is null)
             {
                 // A key that failed to decrypt is zeroed, and no field is touched, so a wrong
@@ -250,7 +250,7 @@ public sealed class EncryptedVault
             }
             // Key, header and payload are installed together and only after a successful decrypt.
             _key = key;
-            _header = h;
+            _header = header;
             _payload = payload;
             // Anti-rollback: compare the counter against what this install has SEEN before,
             // and do NOT mark an older file as seen.

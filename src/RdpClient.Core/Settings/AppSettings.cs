@@ -8,7 +8,7 @@ public sealed class AppSettings
 {
     public int Version { get; set; } = 1;
     public ThemePreference Theme { get; set; } = ThemePreference.System;
-    public string Accent { get; set; } = "System";
+    public string Accent { get; set; } = AccentPresets.System;
     public TerminalColorScheme TerminalColors { get; set; } = TerminalColorScheme.Dark;
     public TerminalHighlight TerminalHighlight { get; set; } = TerminalHighlight.Standard;
     public string TerminalFontFamily { get; set; } = DefaultTerminalFont;

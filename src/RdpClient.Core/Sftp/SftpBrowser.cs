@@ -1,5 +1,6 @@
 using System.IO;
 using RdpClient.Core.Diagnostics;
+using RdpClient.Core.Settings;
 using RdpClient.Core.Ssh;
 using Renci.SshNet;
 using Renci.SshNet.Common;
@@ -44,7 +45,7 @@ public sealed class SftpBrowser : IDisposable
         _host = connectionInfo.Host;
         _client = new SftpClient(connectionInfo)
         {
-            KeepAliveInterval = keepAlive ?? SshKeepAlive.Interval(60),
+            KeepAliveInterval = keepAlive ?? SshKeepAlive.Interval(AppSettings.DefaultSshKeepAliveSeconds),
             OperationTimeout = TimeSpan.FromMinutes(2)
         };
         // The callback gets the key type and a "SHA256:"-prefixed fingerprint. Returning false
@@ -468,7 +469,7 @@ public sealed class SftpBrowser : IDisposable
     private static ConflictChoice Decide(Func<string, ConflictDecision> onConflict, string name, ref ConflictChoice? always)
     {
         var decision = onConflict(name);
-        // Cancel is never remembered, so "always" only ever holds Skip or Overwrite.
+        // Cancel is never remembered, so "always" only ever holds Skip or Replace.
         if (decision.ApplyToAll && decision.Choice != ConflictChoice.Cancel) always = decision.Choice;
         return decision.Choice;
     }

@@ -5,6 +5,7 @@ using RdpClient.Core.Diagnostics;
 using RdpClient.Core.Models;
 using RdpClient.Core.Sftp;
 using RdpClient.Core.Security;
+using RdpClient.Core.Settings;
 
 namespace RdpClient.Core.Ssh;
 
@@ -70,7 +71,7 @@ public sealed class SshTerminalSession : IDisposable
         }
     }
 
-    private TimeSpan _keepAlive = SshKeepAlive.Interval(60);
+    private TimeSpan _keepAlive = SshKeepAlive.Interval(AppSettings.DefaultSshKeepAliveSeconds);
 
     // Weak: browsers are owned elsewhere — holding a strong reference here would keep every
     // browser a user ever opened alive for the session's lifetime.

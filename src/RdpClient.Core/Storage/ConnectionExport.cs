@@ -200,7 +200,7 @@ public sealed class ExportedConnection
 
     internal static ExportedConnection From(ConnectionEntry e, string group, Func<Guid, string?>? credentialName = null)
     {
-        var c = new ExportedConnection
+        return new ExportedConnection
         {
             Id = e.Id, Name = e.Name, Protocol = e.Protocol.ToString(), Host = e.Host, Port = e.Port,
             Username = Blank(e.Username), Domain = Blank(e.Domain), Group = group, Notes = Blank(e.Notes),
@@ -213,7 +213,6 @@ public sealed class ExportedConnection
             CredentialName = e.CredentialId is { } cid ? credentialName?.Invoke(cid) : null,
             KeyRequired = e.UsePrivateKey ? true : null,
         };
-        return c;
     }
 
     /// <summary>The connection this entry stands for, or null when it doesn't name a usable one: the protocol

@@ -293,7 +293,7 @@ public sealed class ConnectionStore
         // Snapshot first: a SortedSet can't be changed while it is being enumerated.
         var movedFolders = _folders.Select(f => (Old: f, New: Reparent(f, from, to) ?? f)).ToList();
         _folders.Clear();
-        foreach (var (_, new_) in movedFolders) _folders.Add(new_);
+        foreach (var (_, folder) in movedFolders) _folders.Add(folder);
         // Added explicitly, so the moved folder stays even when connections were all that implied
         // it before.
         _folders.Add(to);
