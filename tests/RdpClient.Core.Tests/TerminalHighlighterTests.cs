@@ -8,7 +8,7 @@ public class TerminalHighlighterTests
 {
     private const string ColouredLs = "\e[01;34mfailed-jobs\e[0m  \e[01;32mrun-ok.sh\e[0m  notes.txt\r\n";
 
-    // The self-test's sample (SelfTest.4 TestHighlighting).
+    // The self-test's sample (SelfTest.TabsAndStartup TestHighlighting).
     private const string Sample = "\e[2J\e[H"
         + "$ systemctl status nginx\r\n"
         + "   Active: active (running) since Thu 2026-12-10 09:12:03 UTC\r\n"
