@@ -6,7 +6,6 @@ using RdpClient.Core;
 using RdpClient.Core.Diagnostics;
 using RdpClient.Core.Storage;
 using RdpClient.Wpf.Services;
-using EventManager = System.Windows.EventManager;
 
 namespace RdpClient.Wpf;
 

@@ -208,12 +208,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// Closes the tab and disposes its view; the tab control selects a neighbour. Closing never rewrites the saved tabs
     /// (<see cref="SaveOpenTabs"/> and the window's close do), so <paramref name="activate"/> and <paramref name="remember"/>
-    /// change nothing here. With <paramref name="confirmEmpty"/>, a connected session asks first when the settings say so.
+    /// change nothing here. With <paramref name="confirmIfConnected"/>, a connected session asks first when the settings say so.
     /// </summary>
-    public void CloseTab(TabItem tab, bool activate = true, bool remember = true, bool confirmEmpty = true)
+    public void CloseTab(TabItem tab, bool activate = true, bool remember = true, bool confirmIfConnected = true)
     {
         var view = (ISessionView)tab.Tag;
-        if (confirmEmpty && !Unattended && view.State == SessionState.Connected && AppServices.Settings.Current.ConfirmCloseActiveSessions
+        if (confirmIfConnected && !Unattended && view.State == SessionState.Connected && AppServices.Settings.Current.ConfirmCloseActiveSessions
             && !Dialogs.Confirm("Close tab", $"{view.Entry.DisplayName} is still connected. Disconnect and close the tab?", "Close"))
             return;
         Tabs.Items.Remove(tab);

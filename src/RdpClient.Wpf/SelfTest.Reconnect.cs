@@ -23,19 +23,19 @@ internal sealed partial class SelfTest
         var entry = new ConnectionEntry { Name = "Self-test (TEST-NET)", Host = TestHost, Protocol = ConnectionProtocol.Rdp };
         window.OpenSession(entry, false);
 
-        await WaitFor(() => CountLog("RDP connect to 192.0.2.1") == 1, 15);
-        Check("first connect attempt starts", CountLog("RDP connect to 192.0.2.1") == 1);
+        await WaitFor(() => CountLog($"RDP connect to {TestHost}") == 1, 15);
+        Check("first connect attempt starts", CountLog($"RDP connect to {TestHost}") == 1);
         var firstTab = (window.FindName("Tabs") as TabControl ?? throw new InvalidOperationException("No tabs")).Items.OfType<TabItem>().First();
         var firstView = (RdpSessionView)firstTab.Tag;
         // Waits a while and counts again, so a second connect fired late by opening the tab is
         // caught and not just missed by the first wait.
         await Task.Delay(TimeSpan.FromMilliseconds(1500));
-        Check("opening a tab connects exactly once", CountLog("RDP connect to 192.0.2.1") == 1 && CountLog("RDP control created") == 1);
+        Check("opening a tab connects exactly once", CountLog($"RDP connect to {TestHost}") == 1 && CountLog("RDP control created") == 1);
         Capture(window, "main-connecting.png");
 
         window.ReconnectTab(firstTab);
-        await WaitFor(() => CountLog("RDP connect to 192.0.2.1") == 2, 15);
-        Check("Reconnect while connecting starts a new attempt", CountLog("RDP connect to 192.0.2.1") == 2);
+        await WaitFor(() => CountLog($"RDP connect to {TestHost}") == 2, 15);
+        Check("Reconnect while connecting starts a new attempt", CountLog($"RDP connect to {TestHost}") == 2);
         Check("Reconnect created a fresh RDP control", CountLog("RDP control created") >= 2);
         Check("state is Connecting after Reconnect", firstView.State == SessionState.Connecting);
 
@@ -44,8 +44,8 @@ internal sealed partial class SelfTest
         await WaitFor(() => firstView.State == SessionState.Failed, 120);
         Check($"unreachable host ends in Failed (was {firstView.State})", firstView.State == SessionState.Failed);
         window.ReconnectTab(firstTab);
-        await WaitFor(() => CountLog("RDP connect to 192.0.2.1") == 3, 15);
-        Check("Reconnect after failure starts a new attempt", CountLog("RDP connect to 192.0.2.1") == 3);
+        await WaitFor(() => CountLog($"RDP connect to {TestHost}") == 3, 15);
+        Check("Reconnect after failure starts a new attempt", CountLog($"RDP connect to {TestHost}") == 3);
 
         // Opening the same machine again - the same entry a second time, or a *different*
         // entry that resolves to the same host - replaces the tab: one connect per open,
@@ -59,8 +59,8 @@ internal sealed partial class SelfTest
         Check("a second entry for the same RDP machine replaces the tab", window.TabCount == 1);
         // The replaced tab holds a new view, so later checks must follow it rather than firstView.
         var current = window.FindName("Tabs") is TabControl tabs ? (RdpSessionView)tabs.Items.OfType<TabItem>().First().Tag : firstView;
-        await WaitFor(() => CountLog("RDP connect to 192.0.2.1") == 4 && current.State == SessionState.Failed, 120);
-        Check($"one connect per open/reconnect action (4 expected, got {CountLog("RDP connect to 192.0.2.1")})", CountLog("RDP connect to 192.0.2.1") == 4);
+        await WaitFor(() => CountLog($"RDP connect to {TestHost}") == 4 && current.State == SessionState.Failed, 120);
+        Check($"one connect per open/reconnect action (4 expected, got {CountLog($"RDP connect to {TestHost}")})", CountLog($"RDP connect to {TestHost}") == 4);
         // The count is at least 4 because every connect line so far should carry the setting.
         Check("connect line carries the auto-reconnect setting", CountLog($"autoReconnect={AppServices.Settings.Current.RdpAutoReconnectAttempts}") >= 4);
 
@@ -69,8 +69,8 @@ internal sealed partial class SelfTest
 
         // Send Ctrl+Alt+Del: these checks confirm it's wired into the tab menu and refuses,
         // without throwing, on a session that isn't connected.
-        var tabMenu = window.FindName("Tabs") is TabControl menuTabs ? menuTabs.Items.OfType<TabItem>().First() : null;
-        var cadItem = tabMenu?.ContextMenu?.Items.Cast<object>().OfType<MenuItem>()
+        var tab = window.FindName("Tabs") is TabControl menuTabs ? menuTabs.Items.OfType<TabItem>().First() : null;
+        var cadItem = tab?.ContextMenu?.Items.OfType<MenuItem>()
             .FirstOrDefault(i => i.Name == "SendCtrlAltDelItem");
         Check("tab menu has Send Ctrl+Alt+Del", cadItem is not null && (string)cadItem.Header == "Send Ctrl+Alt+Del");
         Check($"Send Ctrl+Alt+Del is disabled while not connected (state {current.State})", cadItem is not null && cadItem.IsEnabled == false && current.CanSendCtrlAltDel == false);

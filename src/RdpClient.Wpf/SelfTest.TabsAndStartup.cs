@@ -13,7 +13,7 @@ namespace RdpClient.Wpf;
 
 internal sealed partial class SelfTest
 {
-    private async Task CheckTreeHover(FrameworkElement tree, TreeViewItem folderItem, TreeViewItem childItem, string what, string capture)
+    private async Task CheckTreeHover(FrameworkElement tree, TreeViewItem folderItem, TreeViewItem childItem, string what, string fileName)
     {
         // The real pointer is moved below, so its position is kept here and put back in the
         // finally block, even if the check throws.
@@ -26,12 +26,12 @@ internal sealed partial class SelfTest
             // whole item would therefore also light up the parent folder while a child row is
             // hovered. Exactly one such trigger is expected, and it must be scoped to the "Border"
             // part.
-            var approach = folderItem.Template.Triggers.OfType<Trigger>()
+            var hoverTriggers = folderItem.Template.Triggers.OfType<Trigger>()
                 .Where(t => t.Property == UIElement.IsMouseOverProperty)
                 .ToList();
             // The hover trigger has to exist but be limited to the header row.
             Check(what + " hover trigger is on the row header only",
-                approach.Count == 1 && approach[0].SourceName == "Border");
+                hoverTriggers.Count == 1 && hoverTriggers[0].SourceName == "Border");
 
             var hover = tree.TryFindResource("TreeViewItemBackgroundPointerOver");
             // Try a few times: moving the real pointer and reading the hover state is racy.
@@ -49,7 +49,7 @@ internal sealed partial class SelfTest
                 {
                     Check($"{what}: hovering a connection highlights that row and not the folder it's in",
                         !Equals(folderRow.Background, hover));
-                    CaptureElement(tree, capture);
+                    CaptureElement(tree, fileName);
                     return;
                 }
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 
-using Forms = System.Windows.Forms;
 using RdpClient.Core.Models;
 using RdpClient.Core.Security;
 using RdpClient.Core.Settings;
@@ -13,7 +12,6 @@ using RdpClient.Core.Storage;
 using RdpClient.Wpf.Services;
 using RdpClient.Wpf.ViewModels;
 using RdpClient.Wpf.Views;
-using Wpf = System.Windows.Controls;
 
 namespace RdpClient.Wpf;
 
@@ -68,12 +66,12 @@ internal sealed partial class SelfTest
         }
 
         var loaded = ConnectionExport.Load(file);
-        var added = target.Import(loaded, "");
+        var imported = target.Import(loaded, "");
         // Only the SSH shell entry sets UsePrivateKey, so exactly one connection needs a key.
         // Matching groups means the folder tree was recreated in the target.
         Check(
-            $"import adds the connections and folders ({added.Added} added, {added.KeysNeeded} need a key)",
-            added.Added == 2 && added.KeysNeeded == 1 && target.Groups().SequenceEqual(source.Groups(), StringComparer.OrdinalIgnoreCase));
+            $"import adds the connections and folders ({imported.Added} added, {imported.KeysNeeded} need a key)",
+            imported.Added == 2 && imported.KeysNeeded == 1 && target.Groups().SequenceEqual(source.Groups(), StringComparer.OrdinalIgnoreCase));
         // Ids survive the import, so the source entries' Ids find the copies.
         Check(
             "imported options kept, key flag cleared",
@@ -82,12 +80,12 @@ internal sealed partial class SelfTest
         var repeat = target.Import(ConnectionExport.Load(file), "");
         // A second import of the same file must add nothing, so the count stays at two.
         Check("importing again skips the duplicates", repeat.Skipped == 2 && target.Items.Count == 2);
-        Check("summary mentions passwords", ConnectionTransferUi.Summary(added).Contains("Passwords aren't in export files"));
+        Check("summary mentions passwords", ConnectionTransferUi.Summary(imported).Contains("Passwords aren't in export files"));
 
         // One connection the app's store already holds, to show the Replace choice enabled and counted.
-        var anEntry = web.Clone();
-        anEntry.Group = "";
-        AppServices.Connections.Upsert(anEntry);
+        var storedCopy = web.Clone();
+        storedCopy.Group = "";
+        AppServices.Connections.Upsert(storedCopy);
 
         // Each theme applied for real, with a settle before the import dialog opens and another
         // before it's captured.
@@ -109,6 +107,6 @@ internal sealed partial class SelfTest
             preview.Window.Close();
         }
 
-        AppServices.Connections.Remove(anEntry.Id); // back to the store the run had
+        AppServices.Connections.Remove(storedCopy.Id); // back to the store the run had
     }
 }

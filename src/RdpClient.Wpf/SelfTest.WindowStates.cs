@@ -481,7 +481,7 @@ internal sealed partial class SelfTest
                 clipboardBox.SelectedIndex == 0 && (string?)clipboardBox.SelectedItem == "Default (On)" &&
                 drivesBox.SelectedIndex == 1);
             openRdp.OptionBoxForTest("NlaOption").SelectedIndex = 2;
-            FocusForChanges(openRdp);
+            ReadFieldsIntoEntry(openRdp);
             store.Upsert(openRdp.Entry);
             var storedRdp = store.Find(rdp.Id)!;
             // Index 2 of the NLA box stores an explicit false. The clipboard, never touched, stays
@@ -494,7 +494,7 @@ internal sealed partial class SelfTest
             Check($"SSH dialog: font shows the default ({fontBox.Text})", fontBox.Text == "Default (Consolas)");
             openSsh.OptionBoxForTest("FontSizeOption").Text = "18";
             openSsh.OptionBoxForTest("SchemeOption").SelectedIndex = 2;
-            FocusForChanges(openSsh);
+            ReadFieldsIntoEntry(openSsh);
             store.Upsert(openSsh.Entry);
             var storedSsh = store.Find(ssh.Id)!;
             Check($"SSH overrides persist (size {storedSsh.TerminalFontSize}, scheme {storedSsh.TerminalColors}, font {storedSsh.TerminalFontFamily ?? "default"})",
@@ -520,7 +520,7 @@ internal sealed partial class SelfTest
 
             var reset = new ConnectionDialog(store.Find(ssh.Id)!, false, false, store.Groups());
             reset.ResetOptionsForTest();
-            FocusForChanges(reset);
+            ReadFieldsIntoEntry(reset);
             Check("Reset to defaults makes every option follow the defaults", reset.Entry.UsesDefaultOptions);
         }
         catch (Exception ex)
@@ -539,7 +539,7 @@ internal sealed partial class SelfTest
     /// Has the dialog read its fields into Entry, as its Save button does. Save ends by setting DialogResult, which
     /// throws on a dialog not shown with ShowDialog; the fields are read by then.
     /// </summary>
-    private static void FocusForChanges(ConnectionDialog dialog)
+    private static void ReadFieldsIntoEntry(ConnectionDialog dialog)
     {
         try { dialog.SaveForTest(); }
         catch (InvalidOperationException) { }

@@ -152,9 +152,9 @@ internal sealed partial class SelfTest
         // vault or known hosts. File.Delete does not throw when a file is already absent.
         foreach (var file in new[] { "connections.json", "known_hosts.json", "settings.json", "vault.json", "vault.state" })
             File.Delete(Path.Combine(AppPaths.DataDirectoryOverride, file));
-        var o = Array.FindIndex(args, a => string.Equals(a, "--only", StringComparison.OrdinalIgnoreCase));
+        var onlyIndex = Array.FindIndex(args, a => string.Equals(a, "--only", StringComparison.OrdinalIgnoreCase));
         // The value after `--only` is taken even when it starts with "--".
-        return new SelfTest(outDir, o >= 0 && o + 1 < args.Length ? args[o + 1].ToLowerInvariant() : null);
+        return new SelfTest(outDir, onlyIndex >= 0 && onlyIndex + 1 < args.Length ? args[onlyIndex + 1].ToLowerInvariant() : null);
     }
 
     /// <summary>
@@ -473,9 +473,9 @@ internal sealed partial class SelfTest
             {
                 var elementPoint = window.Tree.TranslatePoint(new Point(60, 10), window);
                 var point = PointToScreen(window, elementPoint);
+                // 0x8003 is an absolute move (0x8001) with the left button going down (0x0002), so the
+                // press lands on the point rather than wherever the cursor is; 0x0004 lets it go.
                 mouse_event(0x8003, (int)(point.X * 65535 / System.Windows.SystemParameters.PrimaryScreenWidth), (int)(point.Y * 65535 / System.Windows.SystemParameters.PrimaryScreenHeight), 0, 0);
-                // 0x0002 and 0x0004 are the left button going down and then up; 0x8001 (absolute move)
-                // takes the cursor to the point first, else the press lands wherever the cursor is.
                 mouse_event(0x0004, 0, 0, 0, 0);
             }
             await Task.Delay(900);
@@ -490,47 +490,47 @@ internal sealed partial class SelfTest
         // And again after a dialog has closed: focus then has to be taken back, once the window is active again.
         foreach (var afterDialog in new[] { false, true })
         {
-        var when = afterDialog ? "after a dialog closed" : "on the start screen";
-        if (afterDialog)
-        {
-            // Queued before the message is shown, so it can still close the message if showing it
-            // does not return until its window is closed.
-            _ = window.Dispatcher.BeginInvoke(async () => { await Task.Delay(300); Owned<Window>(null)?.Close(); });
-            Services.Dialogs.Message("Shortcut test", "Closes by itself.");
-            await Task.Delay(500);
-            SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);
-            await Task.Delay(300);
+            var when = afterDialog ? "after a dialog closed" : "on the start screen";
+            if (afterDialog)
+            {
+                // Queued before the message is shown, so it can still close the message if showing it
+                // does not return until its window is closed.
+                _ = window.Dispatcher.BeginInvoke(async () => { await Task.Delay(300); Owned<Window>(null)?.Close(); });
+                Services.Dialogs.Message("Shortcut test", "Closes by itself.");
+                await Task.Delay(500);
+                SetForegroundWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);
+                await Task.Delay(300);
+            }
+            else await ToTree(true);
+            // The shortcut has to open its own dialog; nothing in this test builds one.
+            await Press(VkControl, VkN);
+            var dialog = Owned<ConnectionDialog>(null);
+            Check($"Ctrl+N opens a new connection {when}", dialog is not null);
+            dialog?.Close();
+            await Task.Delay(400);
+            await ToTree(!afterDialog);
+            await Press(VkControl, VkShift, VkN);
+            // Found by type name instead of by type.
+            var folderDialog = Owned<Window>(w => w.GetType().Name == "FolderDialog");
+            Check($"Ctrl+Shift+N opens a new folder {when}", folderDialog is not null);
+            folderDialog?.Close();
+            await Task.Delay(400);
+            await ToTree(!afterDialog);
+            await Press(VkControl, VkComma);
+            var settingsWindow = Owned<SettingsWindow>(null);
+            Check($"Ctrl+, opens Settings {when}", settingsWindow is not null);
+            settingsWindow?.Close();
+            await Task.Delay(400);
+            await ToTree(!afterDialog);
+            await Press(VkControl, VkF);
+            Check($"Ctrl+F goes to the search box {when}", window.SearchBoxForTest.IsKeyboardFocusWithin);
+            await ToTree(true);
+            await Press(VkF11);
+            // Read between the two presses, so one check covers switching on and switching off.
+            var full = window.IsFullScreen;
+            await Press(VkF11);
+            Check($"F11 switches full screen on and off {when}", full && !window.IsFullScreen);
         }
-        else await ToTree(true);
-        // The shortcut has to open its own dialog; nothing in this test builds one.
-        await Press(VkControl, VkN);
-        var dialog = Owned<ConnectionDialog>(null);
-        Check($"Ctrl+N opens a new connection {when}", dialog is not null);
-        dialog?.Close();
-        await Task.Delay(400);
-        await ToTree(!afterDialog);
-        await Press(VkControl, VkShift, VkN);
-        // Found by type name instead of by type.
-        var folderDialog = Owned<Window>(w => w.GetType().Name == "FolderDialog");
-        Check($"Ctrl+Shift+N opens a new folder {when}", folderDialog is not null);
-        folderDialog?.Close();
-        await Task.Delay(400);
-        await ToTree(!afterDialog);
-        await Press(VkControl, VkComma);
-        var settingsWindow = Owned<SettingsWindow>(null);
-        Check($"Ctrl+, opens Settings {when}", settingsWindow is not null);
-        settingsWindow?.Close();
-        await Task.Delay(400);
-        await ToTree(!afterDialog);
-        await Press(VkControl, VkF);
-        Check($"Ctrl+F goes to the search box {when}", window.SearchBoxForTest.IsKeyboardFocusWithin);
-        await ToTree(true);
-        await Press(VkF11);
-        // Read between the two presses, so one check covers switching on and switching off.
-        var full = window.IsFullScreen;
-        await Press(VkF11);
-        Check($"F11 switches full screen on and off {when}", full && !window.IsFullScreen);
-        } // afterDialog
         await ToTree(false);
     }
     private void TestVault()

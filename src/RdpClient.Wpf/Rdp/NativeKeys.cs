@@ -28,7 +28,7 @@ internal static class NativeKeys
                 Key(VkControl, 0), Key(VkMenu, 0), Key(VkEnd, KeyEventExtendedKey),
                 Key(VkEnd, KeyEventExtendedKey | KeyEventKeyUp), Key(VkMenu, KeyEventKeyUp), Key(VkControl, KeyEventKeyUp),
             };
-            return SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Input>()) == 6;
+            return SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<Input>()) == inputs.Length;
         }
         catch (Exception)
         {

@@ -118,8 +118,8 @@ public sealed class RdpSessionControl : System.Windows.Forms.UserControl, IRdpEv
         ocx.Domain = options.Domain ?? "";
 
         // Desktop sides stay within 200..8192, so a 100x50 window still requests 200x200.
-        ocx.DesktopWidth = Clamp(_width, 200, 8192);
-        ocx.DesktopHeight = Clamp(_height, 200, 8192);
+        ocx.DesktopWidth = Math.Clamp(_width, 200, 8192);
+        ocx.DesktopHeight = Math.Clamp(_height, 200, 8192);
 
         // Request 32-bit color.
         ocx.ColorDepth = 32;
@@ -525,8 +525,8 @@ public sealed class RdpSessionControl : System.Windows.Forms.UserControl, IRdpEv
         var desktop = (uint)(physical < 125 ? 100 : physical < 175 ? 140 : 180);
         // The width is rounded down to an even number, so 1367 becomes 1366. Both sides are then
         // clamped to 200..8192.
-        var width = (uint)Clamp(_width & ~1, 200, 8192);
-        var height = (uint)Clamp(_height, 200, 8192);
+        var width = (uint)Math.Clamp(_width & ~1, 200, 8192);
+        var height = (uint)Math.Clamp(_height, 200, 8192);
 
         try
         {
@@ -610,8 +610,6 @@ public sealed class RdpSessionControl : System.Windows.Forms.UserControl, IRdpEv
         throw new InvalidOperationException(
             "The Windows Remote Desktop control (mstscax.dll) could not be created.", last);
     }
-
-    private static int Clamp(int value, int min, int max) => Math.Min(Math.Max(value, min), max);
 
     private static void TrySet(Action action)
     {

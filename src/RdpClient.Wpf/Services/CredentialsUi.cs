@@ -48,21 +48,21 @@ public static class CredentialsUi
 
         actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         body.Children.Add(actions);
-        Action(text: "Add…", run: _ =>
+        AddActionButton(text: "Add…", run: _ =>
         {
             // Rebuilds the list and selects the saved credential, so the new or changed row is
             // highlighted.
             if (Edit(existing: null, duplicate: false) is { } id) Build(id);
         }, needsSelection: false);
-        Action(text: "Edit…", run: row =>
+        AddActionButton(text: "Edit…", run: row =>
         {
             if (Edit(row.Credential, duplicate: false) is { } id) Build(id);
         }, needsSelection: true);
-        Action(text: "Duplicate…", run: row =>
+        AddActionButton(text: "Duplicate…", run: row =>
         {
             if (Edit(row.Credential, duplicate: true) is { } id) Build(id);
         }, needsSelection: true);
-        Action(text: "Delete", run: row =>
+        AddActionButton(text: "Delete", run: row =>
         {
             // After a delete the selection falls back to the first remaining row.
             if (Delete(row.Credential)) Build(select: null);
@@ -128,12 +128,12 @@ public static class CredentialsUi
     private static TextBlock empty = null!;
     private static Window window = null!;
 
-    private static void Action(string text, Action<CredentialRow> run, bool needsSelection)
+    private static void AddActionButton(string text, Action<CredentialRow> run, bool needsSelection)
     {
         var button = new Button { Content = text, Margin = new Thickness(0, 0, 8, 8), Tag = needsSelection };
         // With no selection the row is null. Only Add can be clicked then, because Sync disables
         // the other buttons, and Add ignores the row.
-        button.Click += (_, _) => run(list.SelectedItem as CredentialRow ?? null!);
+        button.Click += (_, _) => run((list.SelectedItem as CredentialRow)!);
         actions.Children.Add(button);
     }
 
@@ -249,12 +249,12 @@ public static class CredentialsUi
     private static bool Delete(VaultCredential credential)
     {
         var connections = AppServices.Connections.Items;
-        var using_ = connections.Where(c => c.CredentialId == credential.Id).ToList();
+        var users = connections.Where(c => c.CredentialId == credential.Id).ToList();
         // Lists at most five names. For example, seven users show five names followed by ", …".
-        string message = using_.Count == 0
+        string message = users.Count == 0
             ? $"Delete \"{credential.Name}\" from the vault?"
-            : $"\"{credential.Name}\" is used by {using_.Count} connection{(using_.Count == 1 ? "" : "s")} " +
-              $"({string.Join(", ", using_.Take(5).Select(c => c.DisplayName))}{(using_.Count > 5 ? ", …" : "")}). " +
+            : $"\"{credential.Name}\" is used by {users.Count} connection{(users.Count == 1 ? "" : "s")} " +
+              $"({string.Join(", ", users.Take(5).Select(c => c.DisplayName))}{(users.Count > 5 ? ", …" : "")}). " +
               $"They keep the user name and ask for the password when connecting (or use one saved with the connection).\n\nDelete the credential?";
         if (!Dialogs.Confirm("Delete credential", message, "Delete", "Cancel", true))
         {
@@ -263,7 +263,7 @@ public static class CredentialsUi
 
         // Detach every connection before deleting the credential. That way no saved connection
         // points at an id the vault no longer holds.
-        foreach (var c in using_)
+        foreach (var c in users)
         {
             var detached = c.Clone(false);
             detached.CredentialId = null;
@@ -279,7 +279,7 @@ public static class CredentialsUi
             AppServices.Connections.Upsert(detached);
         }
         AppServices.Vault.DeleteCredential(credential.Id);
-        Log.Info($"Credential deleted: {credential.Name} ({using_.Count} connection(s) back to their own login).");
+        Log.Info($"Credential deleted: {credential.Name} ({users.Count} connection(s) back to their own login).");
         return true;
     }
 }

@@ -127,7 +127,7 @@ public static partial class Dialogs
         content.Children.Add(labeledFirst);
         content.Children.Add(StrengthMeter(first, evaluate));
 
-        TextBlock minimum = new() { Text = $"At least {12} characters. A few random words work well.", FontSize = 12, Margin = new Thickness(0, 6, 0, 16), TextWrapping = TextWrapping.Wrap };
+        TextBlock minimum = new() { Text = $"At least {PasswordPolicy.MinLength} characters. A few random words work well.", FontSize = 12, Margin = new Thickness(0, 6, 0, 16), TextWrapping = TextWrapping.Wrap };
         minimum.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorSecondaryBrush");
         content.Children.Add(minimum);
         content.Children.Add(Labeled("Repeat master password", second));

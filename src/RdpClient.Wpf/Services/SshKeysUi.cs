@@ -80,8 +80,8 @@ public static class SshKeysUi
             {
                 // Read on the UI thread: a TextBox can't be touched from inside the Task.Run
                 // lambda.
-                var c = comment.Text;
-                var material = RunWithMessagePump(Task.Run(() => SshKeyMaterial.Generate(type, c)));
+                var commentText = comment.Text;
+                var material = RunWithMessagePump(Task.Run(() => SshKeyMaterial.Generate(type, commentText)));
                 // Writing the key out (encrypted when there is a passphrase) runs off the UI thread too.
                 var text = RunWithMessagePump(Task.Run(() => material.ToOpenSsh(passphrase)));
                 var id = AppServices.Vault.AddSshKey(name.Text, text, material.Comment);
@@ -181,7 +181,7 @@ public static class SshKeysUi
 
         // The buttons act on the list's current selection; some (per-key ones) need a selected key, and some
         // (Generate, Import) are always available.
-        Button Action(string text, Action<KeyRow?> run, bool needsSelection)
+        Button AddActionButton(string text, Action<KeyRow?> run, bool needsSelection)
         {
             // The Tag carries needsSelection, which SelectionChanged reads back to enable or
             // disable the button.
@@ -201,14 +201,14 @@ public static class SshKeysUi
             empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        Action("Generate…", _ => { var key = GenerateKey(DefaultComment()); if (key != null) Refresh(key.Id); }, needsSelection: false);
-        Action("Import…", _ => { var key = ImportKey(); if (key != null) Refresh(key.Id); }, needsSelection: false);
-        Action("Copy public key", row => CopyPublicKey(row!), needsSelection: true);
-        Action("Save .pub…", row => SavePublicKey(row!), needsSelection: true);
-        Action("Export private key…", row => ExportPrivateKey(row!.Key), needsSelection: true);
-        Action("Install on server…", row => InstallOnServer(row!.Key, row.PublicKeyLine), needsSelection: true);
-        Action("Rename…", row => { if (Rename(row!.Key)) Refresh(row.Key.Id); }, needsSelection: true);
-        Action("Delete", row => { if (Delete(row!.Key)) Refresh(null); }, needsSelection: true);
+        AddActionButton("Generate…", _ => { var key = GenerateKey(DefaultComment()); if (key != null) Refresh(key.Id); }, needsSelection: false);
+        AddActionButton("Import…", _ => { var key = ImportKey(); if (key != null) Refresh(key.Id); }, needsSelection: false);
+        AddActionButton("Copy public key", row => CopyPublicKey(row!), needsSelection: true);
+        AddActionButton("Save .pub…", row => SavePublicKey(row!), needsSelection: true);
+        AddActionButton("Export private key…", row => ExportPrivateKey(row!.Key), needsSelection: true);
+        AddActionButton("Install on server…", row => InstallOnServer(row!.Key, row.PublicKeyLine), needsSelection: true);
+        AddActionButton("Rename…", row => { if (Rename(row!.Key)) Refresh(row.Key.Id); }, needsSelection: true);
+        AddActionButton("Delete", row => { if (Delete(row!.Key)) Refresh(null); }, needsSelection: true);
 
         // Buttons with a Tag of true are the per-key ones above: enabled while a key is selected.
         void SelectionChanged()

@@ -72,9 +72,7 @@ public static class VaultUi
     /// </summary>
     private static void CloseAfterTooManyFailures()
     {
-        // The count is a literal here and in the failure log in EnsureUnlocked, so keep both the
-        // same.
-        Log.Warn($"Vault unlock failed {5} times; closing.");
+        Log.Warn($"Vault unlock failed {UnlockAttempts.MaxFailures} times; closing.");
 
         // The test hook replaces the whole ending: no disconnect, message or shutdown.
         var exit = ExitForTest;
@@ -164,11 +162,11 @@ public static class VaultUi
                     else
                     {
                         Attempts.RecordFailure();
-                        Log.Warn($"Vault unlock failed: wrong master password, or the vault file was changed ({Attempts.Failures} of {5}).");
+                        Log.Warn($"Vault unlock failed: wrong master password, or the vault file was changed ({Attempts.Failures} of {UnlockAttempts.MaxFailures}).");
                     }
                     // Length counts UTF-16 chars: an 11-char password sets this, a 12-char one
-                    // doesn't. The 12 must match the reminder text.
-                    shortPassword = ok && password.Length < 12;
+                    // doesn't.
+                    shortPassword = ok && password.Length < PasswordPolicy.MinLength;
                     return ok;
                 },
                 () => Attempts.FailureMessage(),
@@ -198,20 +196,20 @@ public static class VaultUi
             return false;
         }
 
-        var password2 = Dialogs.PromptNewPassword(
+        var newPassword = Dialogs.PromptNewPassword(
             "Create password vault",
             "Choose a master password. It encrypts every saved password and key, and is never stored. If you forget it, saved secrets can't be recovered.",
             "Create",
             PasswordPolicy.Evaluate,
             cancel: "Not now");
         // Null means the user cancelled the new-password dialog.
-        if (password2 is null)
+        if (newPassword is null)
         {
             return false;
         }
         // Exceptions from Create propagate. AfterUnlock isn't run, so a new vault gets no key
         // adoption and no short-password reminder.
-        vault.Create(password2);
+        vault.Create(newPassword);
         Log.Info("Vault created.");
         return true;
     }
@@ -252,7 +250,7 @@ public static class VaultUi
             {
                 var choice = Dialogs.Choose(
                     "Choose a longer master password",
-                    $"Your master password is shorter than {12} characters. A longer one makes the vault much harder to break into if someone gets a copy of the file.",
+                    $"Your master password is shorter than {PasswordPolicy.MinLength} characters. A longer one makes the vault much harder to break into if someone gets a copy of the file.",
                     "Change now", "Later", "Close");
                 // Indexes follow the button order: 0 "Change now", 1 "Later".
                 if (choice == 0)

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 using RdpClient.Core.Models;
 using RdpClient.Core.Security;
 using RdpClient.Core.Settings;
@@ -11,7 +12,6 @@ using RdpClient.Core.Ssh;
 using RdpClient.Core.Storage;
 using Microsoft.Win32;
 using RdpClient.Wpf.Services;
-using SystemFonts = System.Windows.Media.Fonts;
 
 namespace RdpClient.Wpf.Views;
 
@@ -342,8 +342,8 @@ public partial class ConnectionDialog : Window
         if (SshPanel is null) return;
         var ssh = SelectedProtocol == ConnectionProtocol.Ssh;
         SshPanel.Visibility = ssh ? Visibility.Visible : Visibility.Collapsed;
-        ((FrameworkElement)RdpOptions).Visibility = ssh ? Visibility.Collapsed : Visibility.Visible;
-        ((FrameworkElement)SshOptions).Visibility = ssh ? Visibility.Visible : Visibility.Collapsed;
+        RdpOptions.Visibility = ssh ? Visibility.Collapsed : Visibility.Visible;
+        SshOptions.Visibility = ssh ? Visibility.Visible : Visibility.Collapsed;
         DomainPanel.Visibility = ssh ? Visibility.Collapsed : Visibility.Visible;
         // Zero widths let the user name use the full row for SSH.
         DomainColumn.Width = ssh ? new GridLength(0) : new GridLength(1, GridUnitType.Star);
@@ -469,7 +469,7 @@ public partial class ConnectionDialog : Window
         FillOnOff(PrintersOption, entry.RedirectPrinters, defaults.RdpRedirectPrinters);
         FillOnOff(NlaOption, entry.EnableNla, defaults.RdpEnableNla);
 
-        var fonts = SystemFonts.SystemFontFamilies.Select(f => f.Source)
+        var fonts = Fonts.SystemFontFamilies.Select(f => f.Source)
             .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase);
         FillEditable(FontOption, "Default (" + defaults.TerminalFontFamily + ")", fonts,
             entry.TerminalFontFamily);
@@ -571,8 +571,8 @@ public partial class ConnectionDialog : Window
                 // Parsed with the current culture, matching how sizes are shown in LoadOptions.
                 // The allowed range is 8 to 32 inclusive.
                 if (!double.TryParse(fontSizeText, NumberStyles.Float, CultureInfo.CurrentCulture,
-                        out var value) || value is < 8 or > 32)
-                { ShowError($"The font size must be a number from {8} to {32}."); return false; }
+                        out var value) || value is < AppSettings.MinTerminalFontSize or > AppSettings.MaxTerminalFontSize)
+                { ShowError($"The font size must be a number from {AppSettings.MinTerminalFontSize} to {AppSettings.MaxTerminalFontSize}."); return false; }
                 fontSize = value;
             }
         }
@@ -583,7 +583,7 @@ public partial class ConnectionDialog : Window
             if (keepAliveText is not null)
             {
                 if (!AppSettings.TryParseKeepAlive(keepAliveText, out var value))
-                { ShowError($"Keepalive must be Off or a whole number of seconds from {0} to {3600}."); return false; }
+                { ShowError($"Keepalive must be Off or a whole number of seconds from {0} to {AppSettings.MaxSshKeepAliveSeconds}."); return false; }
                 keepAlive = value;
             }
         }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WinForms = System.Windows.Forms;
 using RdpClient.Core.Diagnostics;
 using RdpClient.Core.Models;
 using RdpClient.Core.Security;

@@ -2,12 +2,12 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Microsoft.Win32;
 using RdpClient.Core.Models;
 using RdpClient.Core.Settings;
 using RdpClient.Core.Storage;
 using RdpClient.Wpf.Services;
-using SystemFonts = System.Windows.Media.Fonts;
 
 namespace RdpClient.Wpf.Views;
 
@@ -45,7 +45,7 @@ public partial class SettingsWindow : Window
             .Select(n => n == 0 ? "Off" : n.ToString(CultureInfo.CurrentCulture)).ToList();
         Bind(ReconnectBox, current.RdpAutoReconnectAttempts, (s, i) => s.RdpAutoReconnectAttempts = i);
 
-        FontBox.ItemsSource = SystemFonts.SystemFontFamilies.Select(f => f.Source)
+        FontBox.ItemsSource = Fonts.SystemFontFamilies.Select(f => f.Source)
             .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList();
         BindText(FontBox, s => s.TerminalFontFamily,
             text => AppSettings.CleanFont(text) is { } font ? s => s.TerminalFontFamily = font : null);

@@ -141,7 +141,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         SetFilesPanel(Options.OpenFileManager, save: false);
     }
 
-    // ISessionView : SFTP side panel
+    // SFTP side panel
 
     public event EventHandler? FilesPanelChanged;
 
@@ -536,7 +536,6 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             return;
         }
 
-        string? userName = Entry.Username;
         VaultUi.EnsureUnlockedForConnect(StartedAutomatically);
         // Cleared after the first attempt, so later connects from this tab count as started by the
         // user.
@@ -553,7 +552,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         // The current stored entry is used so edits made since the tab opened apply.
         var stored = AppServices.Connections.Find(Entry.Id) ?? Entry;
         ConnectionLogin login = AppServices.Vault.LoginFor(stored);
-        userName = login.UserName;
+        string? userName = login.UserName;
         string? secret = login.Password;   // password, or the key passphrase for a key login
         string? privateKey = null;
 
@@ -623,7 +622,6 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         // Each attempt opens its own log. The writer is captured per attempt, so closes and
         // failures stop only the file they opened.
         SessionLogWriter? sessionLog = StartSessionLog();   // null when logging is off / the file can't be opened
-        SshTerminalSession? session = null;
         Action stopSessionLog = () => StopSessionLog(sessionLog);
         Func<HostKeyPrompt, bool> hostKeyDecision = automatic
             ? _ =>
@@ -633,10 +631,8 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
                 return false;
             }
             : ConfirmHostKey;
-        // session is declared before this call so the closed callback can pass this exact instance
-        // to OnSessionClosed.
         // The shared known-hosts store: a second instance would drop hosts trusted through the other.
-        session = new SshTerminalSession(Entry, credentials, AppServices.KnownHosts, hostKeyDecision)
+        var session = new SshTerminalSession(Entry, credentials, AppServices.KnownHosts, hostKeyDecision)
             { KeepAlive = SshKeepAlive.Interval(Options.SshKeepAliveSeconds) };
         session.OutputReceived += text =>
         {
@@ -651,7 +647,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             // Both are queued at the same priority and run in this order, so the log stops
             // before the close is handled.
             _ = Dispatcher.InvokeAsync(stopSessionLog);
-            _ = Dispatcher.InvokeAsync(() => OnSessionClosed(session!, error));
+            _ = Dispatcher.InvokeAsync(() => OnSessionClosed(session, error));
         };
         _session = session;
         _sessionLog = sessionLog;
@@ -792,7 +788,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
             }
             // No point hammering with the same credentials, or past a host key that needs a
             // human decision.
-            if (last is Renci.SshNet.Common.SshAuthenticationException || _hostKeyRejected)
+            if (last is SshAuthenticationException || _hostKeyRejected)
             {
                 break;
             }
@@ -800,7 +796,7 @@ public partial class SshSessionView : UserControl, ISessionView, IDisposable
         _autoReconnect = null;
         ReconnectStatus = null;
         string detail = _hostKeyRejected ? "the server's host key is no longer the trusted one"
-            : last is Renci.SshNet.Common.SshAuthenticationException ? "sign-in was refused"
+            : last is SshAuthenticationException ? "sign-in was refused"
             : last?.Message ?? "no connection";
         SetState(SessionState.Failed,
             error + " Reconnecting didn't work (" + detail + "). Press Enter to try again.");
